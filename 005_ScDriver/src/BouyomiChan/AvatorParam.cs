@@ -1,0 +1,13 @@
+using Ong.Friendly.FormsStandardControls;
+
+namespace ScDriver.BouyomiChan
+{
+    /// <summary>
+    /// Extends the shared avatar parameters with the voice window's controls; the base type is
+    /// unshown.
+    /// </summary>
+    class AvatorParam : ScDriver.AvatorParam
+    {
+        public AvatorUIParam AvatorUI;
+    }
+}

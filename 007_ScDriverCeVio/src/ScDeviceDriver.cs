@@ -44,8 +44,8 @@ namespace ScDriver.CeVio
 
 
             // インスタンスの任意設定
-            AvatorParams = new Dictionary<int, AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.SaveAndInsert;
+            AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
+            SaveCation = EnumScDrvSaveAction.ApiUse;
                                     
             // キャラクタリストを外部から渡された場合
             if (list != null && list.Length != 0)
@@ -137,20 +137,20 @@ namespace ScDriver.CeVio
                             // the defaults back after the working values have been changed.
                             w.VoiceEffects_default = new Dictionary<EnumVoiceEffect, EffectValueInfo>
                             {
-                                [EnumVoiceEffect.Volume] = new EffectValueInfo((decimal)CevioTalkProxy.Volume, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.Speed] = new EffectValueInfo((decimal)CevioTalkProxy.Speed, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.Pitch] = new EffectValueInfo((decimal)CevioTalkProxy.Tone, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.PitchRange] = new EffectValueInfo((decimal)CevioTalkProxy.Alpha, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.Intonation] = new EffectValueInfo((decimal)CevioTalkProxy.ToneScale, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.volume] = new EffectValueInfo((decimal)CevioTalkProxy.Volume, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.speed] = new EffectValueInfo((decimal)CevioTalkProxy.Speed, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.pitch] = new EffectValueInfo((decimal)CevioTalkProxy.Tone, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.alpha] = new EffectValueInfo((decimal)CevioTalkProxy.Alpha, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.intonation] = new EffectValueInfo((decimal)CevioTalkProxy.ToneScale, 0.0M, 100.0M, 1.00M),
                             };
 
                             w.VoiceEffects = new Dictionary<EnumVoiceEffect, EffectValueInfo>
                             {
-                                [EnumVoiceEffect.Volume] = new EffectValueInfo((decimal)CevioTalkProxy.Volume, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.Speed] = new EffectValueInfo((decimal)CevioTalkProxy.Speed, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.Pitch] = new EffectValueInfo((decimal)CevioTalkProxy.Tone, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.PitchRange] = new EffectValueInfo((decimal)CevioTalkProxy.Alpha, 0.0M, 100.0M, 1.00M),
-                                [EnumVoiceEffect.Intonation] = new EffectValueInfo((decimal)CevioTalkProxy.ToneScale, 0.0M, 100.0M, 1.00M)
+                                [EnumVoiceEffect.volume] = new EffectValueInfo((decimal)CevioTalkProxy.Volume, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.speed] = new EffectValueInfo((decimal)CevioTalkProxy.Speed, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.pitch] = new EffectValueInfo((decimal)CevioTalkProxy.Tone, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.alpha] = new EffectValueInfo((decimal)CevioTalkProxy.Alpha, 0.0M, 100.0M, 1.00M),
+                                [EnumVoiceEffect.intonation] = new EffectValueInfo((decimal)CevioTalkProxy.ToneScale, 0.0M, 100.0M, 1.00M)
                             };
 
                             w.VoiceEmotions_default = new Dictionary<string, EffectValueInfo>();
@@ -565,21 +565,21 @@ namespace ScDriver.CeVio
             {
                 switch (x.Key)
                 {
-                    case EnumVoiceEffect.Volume:
+                    case EnumVoiceEffect.volume:
                         // Each value is truncated to uint before it is sent. Values are expected
                         // to stay within the 0 to 100 range set when the driver was constructed.
                         CevioTalkProxy.Volume = (uint)x.Value.value;
                         break;
-                    case EnumVoiceEffect.Speed:
+                    case EnumVoiceEffect.speed:
                         CevioTalkProxy.Speed = (uint)x.Value.value;
                         break;
-                    case EnumVoiceEffect.Pitch:
+                    case EnumVoiceEffect.pitch:
                         CevioTalkProxy.Tone = (uint)x.Value.value;
                         break;
-                    case EnumVoiceEffect.PitchRange:
+                    case EnumVoiceEffect.alpha:
                         CevioTalkProxy.Alpha = (uint)x.Value.value;
                         break;
-                    case EnumVoiceEffect.Intonation:
+                    case EnumVoiceEffect.intonation:
                         CevioTalkProxy.ToneScale = (uint)x.Value.value;
                         break;
                 }

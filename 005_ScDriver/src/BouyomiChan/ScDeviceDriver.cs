@@ -69,7 +69,7 @@ namespace ScDriver.BouyomiChan
             ScDrvTextMaxLength = DrvTextMaxLength;
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.none;
+            SaveCation = EnumScDrvSaveAction.Noway;
             IsAlive = false;
 
             BouyomiProcess = GetBouyomiProcess();
@@ -143,7 +143,7 @@ namespace ScDriver.BouyomiChan
                             {
                                 { EnumVoiceEffect.volume,   new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarVolume.Value,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Minimum,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Maximum,    (decimal)0.1) },
                                 { EnumVoiceEffect.speed,    new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarSpeed.Value,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Minimum,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Maximum,     (decimal)0.1) },
-                                { EnumVoiceEffect.tone,     new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarTone.Value,      (decimal)avatorParam.AvatorUI.TrackBarTone.Minimum,      (decimal)avatorParam.AvatorUI.TrackBarTone.Maximum,      (decimal)0.1) }
+                                { EnumVoiceEffect.pitch,     new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarTone.Value,      (decimal)avatorParam.AvatorUI.TrackBarTone.Minimum,      (decimal)avatorParam.AvatorUI.TrackBarTone.Maximum,      (decimal)0.1) }
                             };
                             // A separate dictionary with fresh objects is built so that changing
                             // current values leaves the defaults intact for ResetVoiceEffect.
@@ -151,7 +151,7 @@ namespace ScDriver.BouyomiChan
                             {
                                 { EnumVoiceEffect.volume,   new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarVolume.Value,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Minimum,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Maximum,    (decimal)0.1) },
                                 { EnumVoiceEffect.speed,    new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarSpeed.Value,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Minimum,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Maximum,     (decimal)0.1) },
-                                { EnumVoiceEffect.tone,     new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarTone.Value,      (decimal)avatorParam.AvatorUI.TrackBarTone.Minimum,      (decimal)avatorParam.AvatorUI.TrackBarTone.Maximum,      (decimal)0.1) }
+                                { EnumVoiceEffect.pitch,     new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarTone.Value,      (decimal)avatorParam.AvatorUI.TrackBarTone.Minimum,      (decimal)avatorParam.AvatorUI.TrackBarTone.Maximum,      (decimal)0.1) }
                             };
                             // This program has no emotion settings, so both emotion tables stay
                             // empty.
@@ -263,7 +263,7 @@ namespace ScDriver.BouyomiChan
             System.Diagnostics.Stopwatch sw = new();
             int avatorIndex = ConvertAvatorIndex(cid);
             int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-            int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.tone].value);
+            int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
             int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
             var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
             var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
@@ -350,7 +350,7 @@ namespace ScDriver.BouyomiChan
                 IsBusy = true;
                 int avatorIndex = ConvertAvatorIndex(cid);
                 int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-                int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.tone].value);
+                int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
                 int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
                 var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
                 var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
@@ -411,7 +411,7 @@ namespace ScDriver.BouyomiChan
         {
             int avatorIndex = ConvertAvatorIndex(cid);
             int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-            int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.tone].value);
+            int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
             int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
             var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
             var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
@@ -532,7 +532,7 @@ namespace ScDriver.BouyomiChan
                     case EnumVoiceEffect.speed:
                         avatorParam.TrackBarSpeed.EmulateChangeValue(Convert.ToInt32(data.Value.value));
                         break;
-                    case EnumVoiceEffect.tone:
+                    case EnumVoiceEffect.pitch:
                         avatorParam.TrackBarTone.EmulateChangeValue(Convert.ToInt32(data.Value.value));
                         break;
                 }

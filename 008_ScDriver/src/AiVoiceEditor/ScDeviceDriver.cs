@@ -72,7 +72,7 @@ namespace ScDriver.AiVoiceEditor
             this.AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
 
             // 保存アクション(IScBaseDriver)初期化
-            SaveCation = EnumScDrvSaveAction.Async;
+            SaveCation = EnumScDrvSaveAction.ApiUse;
 
             // ドライバ採用Avator情報の初期化
             if ((list != null) && (list.Length > 0))
@@ -172,7 +172,7 @@ namespace ScDriver.AiVoiceEditor
                             av.VoiceEffects_default = new Dictionary<EnumVoiceEffect, EffectValueInfo>()
                             {
                                 {
-                                    EnumVoiceEffect.Volume,
+                                    EnumVoiceEffect.volume,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.Volume),
                                         0.0m,
@@ -181,7 +181,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Speed,
+                                    EnumVoiceEffect.speed,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.Speed),
                                         0.10m,
@@ -190,7 +190,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Tone,
+                                    EnumVoiceEffect.pitch,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.Pitch),
                                         0.10m,
@@ -199,7 +199,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.ToneScale,
+                                    EnumVoiceEffect.intonation,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.PitchRange),
                                         0.0m,
@@ -208,7 +208,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Alpha,
+                                    EnumVoiceEffect.shortpause,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.MiddlePause),
                                         80.0m,
@@ -217,7 +217,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Intonation,
+                                    EnumVoiceEffect.longpause,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.LongPause),
                                         80.0m,
@@ -233,7 +233,7 @@ namespace ScDriver.AiVoiceEditor
                             av.VoiceEffects = new Dictionary<EnumVoiceEffect, EffectValueInfo>()
                             {
                                 {
-                                    EnumVoiceEffect.Volume,
+                                    EnumVoiceEffect.volume,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.Volume),
                                         0.0m,
@@ -242,7 +242,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Speed,
+                                    EnumVoiceEffect.speed,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.Speed),
                                         0.10m,
@@ -251,7 +251,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Tone,
+                                    EnumVoiceEffect.pitch,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.Pitch),
                                         0.10m,
@@ -260,7 +260,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.ToneScale,
+                                    EnumVoiceEffect.intonation,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.PitchRange),
                                         0.0m,
@@ -269,7 +269,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Alpha,
+                                    EnumVoiceEffect.shortpause,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.MiddlePause),
                                         80.0m,
@@ -278,7 +278,7 @@ namespace ScDriver.AiVoiceEditor
                                     )
                                 },
                                 {
-                                    EnumVoiceEffect.Intonation,
+                                    EnumVoiceEffect.longpause,
                                     new EffectValueInfo(
                                         Convert.ToDecimal(this.AiVoiceProxy.LongPause),
                                         80.0m,
@@ -614,24 +614,24 @@ namespace ScDriver.AiVoiceEditor
             {
                 switch (key.Key)
                 {
-                    case EnumVoiceEffect.Volume:
+                    case EnumVoiceEffect.volume:
                         this.AiVoiceProxy.Volume = (double)key.Value.value;
                         break;
-                    case EnumVoiceEffect.Speed:
+                    case EnumVoiceEffect.speed:
                         this.AiVoiceProxy.Speed = (double)key.Value.value;
                         break;
-                    case EnumVoiceEffect.Tone:
+                    case EnumVoiceEffect.pitch:
                         this.AiVoiceProxy.Pitch = (double)key.Value.value;
                         break;
-                    case EnumVoiceEffect.ToneScale:
+                    case EnumVoiceEffect.intonation:
                         this.AiVoiceProxy.PitchRange = (double)key.Value.value;
                         break;
-                    case EnumVoiceEffect.Alpha:
+                    case EnumVoiceEffect.shortpause:
                         // The pause values are cast to uint, which drops any fraction, e.g. 120.7
                         // becomes 120.
                         this.AiVoiceProxy.MiddlePause = (uint)key.Value.value;
                         break;
-                    case EnumVoiceEffect.Intonation:
+                    case EnumVoiceEffect.longpause:
                         this.AiVoiceProxy.LongPause = (uint)key.Value.value;
                         break;
                     default:

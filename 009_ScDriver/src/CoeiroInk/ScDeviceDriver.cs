@@ -75,7 +75,7 @@ namespace ScDriver.CoeiroInk
             ScDrvTextMaxLength = 0;
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.NEW_SAVE_NOT_SUPPORT;
+            SaveCation = EnumScDrvSaveAction.ApiUse;
 
             if ((list != null) && (list.Length > 0))
             {
@@ -102,7 +102,7 @@ namespace ScDriver.CoeiroInk
             // The driver counts as alive only if at least one voice was registered, so any
             // connection or parsing failure below leaves it unusable instead of half-filled.
             IsAlive = false;
-            CoeiroInkTalkProxy = new ApiProxy(EnumScDriver.COEIROINK, uriStr);
+            CoeiroInkTalkProxy = new ApiProxy(EnumScDriver.ScDrvCoeiroInk, uriStr);
             try
             {
                 ScSpeakerDefinition tmp = null;
@@ -165,21 +165,21 @@ namespace ScDriver.CoeiroInk
                             var param = CoeiroInkTalkProxy.GetAvatorParams(info.Key) as ScDriver.VvoxBase.VoiceVoxParams;
                             avator.VoiceEffects_default = new Dictionary<EnumVoiceEffect, EffectValueInfo>()
                             {
-                                {EnumVoiceEffect.VE_AUDIOLEVEL	,new EffectValueInfo((decimal)param.volumeScale, 0.00M, 2.00M, 0.01M)	},
-                                {EnumVoiceEffect.VE_SPEED		,new EffectValueInfo((decimal)param.speedScale, 0.50M, 2.00M, 0.01M)	},
-                                {EnumVoiceEffect.VE_PITCH		,new EffectValueInfo((decimal)param.pitchScale, -0.15M, 0.15M, 0.01M)	},
-                                {EnumVoiceEffect.VE_ANALYZEPITCH,new EffectValueInfo((decimal)param.intonationScale, 0.00M, 2.00M, 0.01M) },
-                                {EnumVoiceEffect.VE_PRESILENCE	,new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)	},
-                                {EnumVoiceEffect.VE_POSTSILENCE	,new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)	},
+                                {EnumVoiceEffect.volume	,new EffectValueInfo((decimal)param.volumeScale, 0.00M, 2.00M, 0.01M)	},
+                                {EnumVoiceEffect.speed		,new EffectValueInfo((decimal)param.speedScale, 0.50M, 2.00M, 0.01M)	},
+                                {EnumVoiceEffect.pitch		,new EffectValueInfo((decimal)param.pitchScale, -0.15M, 0.15M, 0.01M)	},
+                                {EnumVoiceEffect.intonation,new EffectValueInfo((decimal)param.intonationScale, 0.00M, 2.00M, 0.01M) },
+                                {EnumVoiceEffect.prephoneme	,new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)	},
+                                {EnumVoiceEffect.postphoneme	,new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)	},
                             };
                             avator.VoiceEffects = new Dictionary<EnumVoiceEffect, EffectValueInfo>()
                             {
-                                {EnumVoiceEffect.VE_AUDIOLEVEL	,new EffectValueInfo((decimal)param.volumeScale, 0.00M, 2.00M, 0.01M)	},
-                                {EnumVoiceEffect.VE_SPEED		,new EffectValueInfo((decimal)param.speedScale, 0.50M, 2.00M, 0.01M)	},
-                                {EnumVoiceEffect.VE_PITCH		,new EffectValueInfo((decimal)param.pitchScale, -0.15M, 0.15M, 0.01M)	},
-                                {EnumVoiceEffect.VE_ANALYZEPITCH,new EffectValueInfo((decimal)param.intonationScale, 0.00M, 2.00M, 0.01M) },
-                                {EnumVoiceEffect.VE_PRESILENCE	,new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)	},
-                                {EnumVoiceEffect.VE_POSTSILENCE	,new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)	},
+                                {EnumVoiceEffect.volume	,new EffectValueInfo((decimal)param.volumeScale, 0.00M, 2.00M, 0.01M)	},
+                                {EnumVoiceEffect.speed		,new EffectValueInfo((decimal)param.speedScale, 0.50M, 2.00M, 0.01M)	},
+                                {EnumVoiceEffect.pitch		,new EffectValueInfo((decimal)param.pitchScale, -0.15M, 0.15M, 0.01M)	},
+                                {EnumVoiceEffect.intonation,new EffectValueInfo((decimal)param.intonationScale, 0.00M, 2.00M, 0.01M) },
+                                {EnumVoiceEffect.prephoneme	,new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)	},
+                                {EnumVoiceEffect.postphoneme	,new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)	},
                             };
 
                             avator.VoiceEmotions_default = new Dictionary<string, EffectValueInfo>();
@@ -268,12 +268,12 @@ namespace ScDriver.CoeiroInk
             {
                 var param = new ScDriver.VvoxBase.VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_ANALYZEPITCH].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PITCH].value),
-                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_SPEED].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_AUDIOLEVEL].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PRESILENCE].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_POSTSILENCE].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
                 CoeiroInkTalkProxy.PlayDeviceName = PlayDeviceName;
                 // Any failure is only written to the debug output. The caller still receives the
@@ -304,12 +304,12 @@ namespace ScDriver.CoeiroInk
 
                 var param = new ScDriver.VvoxBase.VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_ANALYZEPITCH].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PITCH].value),
-                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_SPEED].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_AUDIOLEVEL].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PRESILENCE].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_POSTSILENCE].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
                 // The parts are joined with no separator and spoken as a single request.
                 var talkText = string.Join("", talkTexts);
@@ -348,12 +348,12 @@ namespace ScDriver.CoeiroInk
                 {
                     var param = new ScDriver.VvoxBase.VoiceVoxParams()
                     {
-                        intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_ANALYZEPITCH].value),
-                        pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PITCH].value),
-                        speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_SPEED].value),
-                        volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_AUDIOLEVEL].value),
-                        prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PRESILENCE].value),
-                        postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_POSTSILENCE].value),
+                        intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.intonation].value),
+                        pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.pitch].value),
+                        speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.speed].value),
+                        volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.volume].value),
+                        prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                        postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                     };
                     CoeiroInkTalkProxy.PlayDeviceName = PlayDeviceName;
                     CoeiroInkTalkProxy.Speak(id, param, talkText);
@@ -381,12 +381,12 @@ namespace ScDriver.CoeiroInk
                 {
                     var param = new ScDriver.VvoxBase.VoiceVoxParams()
                     {
-                        intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_ANALYZEPITCH].value),
-                        pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PITCH].value),
-                        speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_SPEED].value),
-                        volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_AUDIOLEVEL].value),
-                        prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PRESILENCE].value),
-                        postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_POSTSILENCE].value),
+                        intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.intonation].value),
+                        pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.pitch].value),
+                        speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.speed].value),
+                        volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.volume].value),
+                        prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                        postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                     };
                     var talkText = string.Join("", talkTexts);
                     CoeiroInkTalkProxy.PlayDeviceName = PlayDeviceName;
@@ -417,12 +417,12 @@ namespace ScDriver.CoeiroInk
             {
                 var param = new ScDriver.VvoxBase.VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_ANALYZEPITCH].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PITCH].value),
-                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_SPEED].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_AUDIOLEVEL].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PRESILENCE].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_POSTSILENCE].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
                 CoeiroInkTalkProxy.Save(id, param, talkText, saveFilename);
             }
@@ -444,12 +444,12 @@ namespace ScDriver.CoeiroInk
             {
                 var param = new ScDriver.VvoxBase.VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_ANALYZEPITCH].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PITCH].value),
-                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_SPEED].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_AUDIOLEVEL].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_PRESILENCE].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.VE_POSTSILENCE].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
                 var talkText = string.Join("", talkTexts);
                 CoeiroInkTalkProxy.Save(id, param, talkText, saveFilename);

@@ -112,7 +112,7 @@ namespace ScDriver.CoeiroInkv2
             AvatorParams = new Dictionary<int, AvatorParam>();
 
             // セーブ動作 → 引数のファイル名は拡張子無し（デフォルト） → .wav を付加 → .wav を認識しない製品向けに wav0 にリネーム
-            SaveCation = EnumScDrvSaveAction.TreatSaveFliename;
+            SaveCation = EnumScDrvSaveAction.ApiUse;
 
             // 引き数のリストの初期化 → リストを作り直し
             if (list != null)
@@ -147,7 +147,7 @@ namespace ScDriver.CoeiroInkv2
             // connection or any exception while listing leaves the dictionary empty and IsAlive
             // false.
             IsAlive = false;
-            CoeiroInkv2TalkProxy = new VvoxBase.ApiProxy(driver: EnumScDriver.CoeiroInkv2, uriStr: uriStr);
+            CoeiroInkv2TalkProxy = new VvoxBase.ApiProxy(driver: EnumScDriver.ScDrvCoeiroInkV2, uriStr: uriStr);
 
             try
             {
@@ -221,24 +221,24 @@ namespace ScDriver.CoeiroInkv2
                             // 文末の無音時間[postPhonemeLength] 0.00～1.50;
                             avator.VoiceEffects_default = new Dictionary<EnumVoiceEffect, EffectValueInfo>
                             {
-                                {EnumVoiceEffect.Volume, new EffectValueInfo( (Decimal)p.volumeScale, 0.0m, 2.00m, 0.01m) },
-                                {EnumVoiceEffect.Speed, new EffectValueInfo( (Decimal)p.speedScale, 0.50m, 2.00m, 0.01m) },
-                                {EnumVoiceEffect.Pitch, new EffectValueInfo( (Decimal)p.pitchScale, -0.15m, 0.15m, 0.01m) },
-                                {EnumVoiceEffect.Intonation, new EffectValueInfo( (Decimal)p.intonationScale, 0.00m, 2.00m, 0.01m) },
-                                {EnumVoiceEffect.PerPhonemeLength, new EffectValueInfo( (Decimal)p.prePhonemeLength, 0.00m, 1.50m, 0.01m) },
-                                {EnumVoiceEffect.PostPhonemeLength, new EffectValueInfo( (Decimal)p.postPhonemeLength, 0.00m, 1.50m, 0.01m) },
+                                {EnumVoiceEffect.volume, new EffectValueInfo( (Decimal)p.volumeScale, 0.0m, 2.00m, 0.01m) },
+                                {EnumVoiceEffect.speed, new EffectValueInfo( (Decimal)p.speedScale, 0.50m, 2.00m, 0.01m) },
+                                {EnumVoiceEffect.pitch, new EffectValueInfo( (Decimal)p.pitchScale, -0.15m, 0.15m, 0.01m) },
+                                {EnumVoiceEffect.intonation, new EffectValueInfo( (Decimal)p.intonationScale, 0.00m, 2.00m, 0.01m) },
+                                {EnumVoiceEffect.prephoneme, new EffectValueInfo( (Decimal)p.prePhonemeLength, 0.00m, 1.50m, 0.01m) },
+                                {EnumVoiceEffect.postphoneme, new EffectValueInfo( (Decimal)p.postPhonemeLength, 0.00m, 1.50m, 0.01m) },
                             };
                             // The working set is built as separate objects from the defaults so
                             // that changing a current value leaves the default intact for
                             // ResetVoiceEffect.
                             avator.VoiceEffects = new Dictionary<EnumVoiceEffect, EffectValueInfo>
                             {
-                                {EnumVoiceEffect.Volume, new EffectValueInfo( (Decimal)p.volumeScale, 0.0m, 2.00m, 0.01m) },
-                                {EnumVoiceEffect.Speed, new EffectValueInfo( (Decimal)p.speedScale, 0.50m, 2.00m, 0.01m) },
-                                {EnumVoiceEffect.Pitch, new EffectValueInfo( (Decimal)p.pitchScale, -0.15m, 0.15m, 0.01m) },
-                                {EnumVoiceEffect.Intonation, new EffectValueInfo( (Decimal)p.intonationScale, 0.00m, 2.00m, 0.01m) },
-                                {EnumVoiceEffect.PerPhonemeLength, new EffectValueInfo( (Decimal)p.prePhonemeLength, 0.00m, 1.50m, 0.01m) },
-                                {EnumVoiceEffect.PostPhonemeLength, new EffectValueInfo( (Decimal)p.postPhonemeLength, 0.00m, 1.50m, 0.01m) },
+                                {EnumVoiceEffect.volume, new EffectValueInfo( (Decimal)p.volumeScale, 0.0m, 2.00m, 0.01m) },
+                                {EnumVoiceEffect.speed, new EffectValueInfo( (Decimal)p.speedScale, 0.50m, 2.00m, 0.01m) },
+                                {EnumVoiceEffect.pitch, new EffectValueInfo( (Decimal)p.pitchScale, -0.15m, 0.15m, 0.01m) },
+                                {EnumVoiceEffect.intonation, new EffectValueInfo( (Decimal)p.intonationScale, 0.00m, 2.00m, 0.01m) },
+                                {EnumVoiceEffect.prephoneme, new EffectValueInfo( (Decimal)p.prePhonemeLength, 0.00m, 1.50m, 0.01m) },
+                                {EnumVoiceEffect.postphoneme, new EffectValueInfo( (Decimal)p.postPhonemeLength, 0.00m, 1.50m, 0.01m) },
                             };
 
                             // This engine has no emotion settings; the empty dictionaries keep
@@ -351,12 +351,12 @@ namespace ScDriver.CoeiroInkv2
                 // The dictionary is read inside the try, so an unknown cid throws here and is
                 // swallowed, and nothing is spoken.
                 var parameters = new VvoxBase.Coeiroinkv2Params {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Pitch].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Speed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Volume].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PerPhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
 
                 // The output device is set on the shared proxy before every Speak, so a device
@@ -407,12 +407,12 @@ namespace ScDriver.CoeiroInkv2
             {
                 var parameters = new VvoxBase.Coeiroinkv2Params
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Pitch].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Speed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Volume].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PerPhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
 
                 // 2025/11/11 0:54 ライン区切で送る方法 → \n または Environment.NewLine を String.Join() すると、連続で入力される
@@ -458,12 +458,12 @@ namespace ScDriver.CoeiroInkv2
                 {
                     var parameters = new VvoxBase.Coeiroinkv2Params
                     {
-                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Pitch].value),
-                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Speed].value),
-                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Volume].value),
-                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PerPhonemeLength].value),
-                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                     };
 
                     CoeiroInkv2TalkProxy.PlayDeviceName = PlayDeviceName;
@@ -499,12 +499,12 @@ namespace ScDriver.CoeiroInkv2
                 {
                     var parameters = new VvoxBase.Coeiroinkv2Params
                     {
-                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Pitch].value),
-                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Speed].value),
-                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Volume].value),
-                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PerPhonemeLength].value),
-                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                     };
 
                     // 2025/11/11 0:54 ライン区切で送る方法 → \n または Environment.NewLine を String.Join() すると、連続で入力される
@@ -541,12 +541,12 @@ namespace ScDriver.CoeiroInkv2
             {
                 var parameters = new VvoxBase.Coeiroinkv2Params
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Pitch].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Speed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Volume].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PerPhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
 
                 CoeiroInkv2TalkProxy.Save(avator, parameters, talkText, saveFilename);
@@ -573,12 +573,12 @@ namespace ScDriver.CoeiroInkv2
             {
                 var parameters = new VvoxBase.Coeiroinkv2Params
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Pitch].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Speed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Volume].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PerPhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
 
                 // 2025/11/11 0:54 ライン区切で送る方法 → \n または Environment.NewLine を String.Join() すると、連続で入力される

@@ -72,7 +72,7 @@ namespace ScDriver.VoiceVoxNemo2nd
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, AvatorParam>();
 
-            SaveCation = EnumScDrvSaveAction.のみ指定ファイル名で保存;
+            SaveCation = EnumScDrvSaveAction.ApiUse;
 
             //アバター名称リストの指定
             if (list != null && list.Length > 0) {
@@ -97,7 +97,7 @@ namespace ScDriver.VoiceVoxNemo2nd
             IsAlive = false;
 
             // VoiceVoxNemoTalk生成
-            VoiceVoxNemoTalkProxy = new ApiProxy(EnumScDriver.VOICEVOXNEMO2, uriStr);
+            VoiceVoxNemoTalkProxy = new ApiProxy(EnumScDriver.ScDrvVoiceVoxNemo2nd, uriStr);
 
 
             // 合成音声を取り出す
@@ -182,12 +182,12 @@ namespace ScDriver.VoiceVoxNemo2nd
                             // 0.15; pauses 0.00 to 1.50; step 0.01 throughout.
                             avatorParam.VoiceEffects_default = new Dictionary<EnumVoiceEffect, EffectValueInfo>  // エフェクト初期値
 								{
-									{ EnumVoiceEffect.VolumeLevel,    new EffectValueInfo((decimal)param.volumeScale , 0.00M, 2.00M, 0.01M)},
-									{ EnumVoiceEffect.SpeechSpeed,    new EffectValueInfo((decimal)param.speedScale  , 0.50M, 2.00M, 0.01M)},
-									{ EnumVoiceEffect.PitchShift,     new EffectValueInfo((decimal)param.pitchScale  , (-0.15M), 0.15M, 0.01M)},
-									{ EnumVoiceEffect.Intonation,     new EffectValueInfo((decimal)param.intonationScale , 0.00M, 2.00M, 0.01M)},
-                                    { EnumVoiceEffect.PrePhonemeLength, new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)},
-                                    { EnumVoiceEffect.PostPhonemeLength, new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)}
+									{ EnumVoiceEffect.volume,    new EffectValueInfo((decimal)param.volumeScale , 0.00M, 2.00M, 0.01M)},
+									{ EnumVoiceEffect.speed,    new EffectValueInfo((decimal)param.speedScale  , 0.50M, 2.00M, 0.01M)},
+									{ EnumVoiceEffect.pitch,     new EffectValueInfo((decimal)param.pitchScale  , (-0.15M), 0.15M, 0.01M)},
+									{ EnumVoiceEffect.intonation,     new EffectValueInfo((decimal)param.intonationScale , 0.00M, 2.00M, 0.01M)},
+                                    { EnumVoiceEffect.prephoneme, new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)},
+                                    { EnumVoiceEffect.postphoneme, new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)}
 								};
 
 
@@ -195,12 +195,12 @@ namespace ScDriver.VoiceVoxNemo2nd
                             // current value leaves the default intact for ResetVoiceEffect.
                             avatorParam.VoiceEffects = new Dictionary<EnumVoiceEffect, EffectValueInfo>  // エフェクト現在値
 								{
-                                    { EnumVoiceEffect.VolumeLevel,     new EffectValueInfo((decimal)param.volumeScale , 0.00M, 2.00M, 0.01M)},
-                                    { EnumVoiceEffect.SpeechSpeed,     new EffectValueInfo((decimal)param.speedScale  , 0.50M, 2.00M, 0.01M)},
-                                    { EnumVoiceEffect.PitchShift,      new EffectValueInfo((decimal)param.pitchScale  , (-0.15M), 0.15M, 0.01M)},
-                                    { EnumVoiceEffect.Intonation,      new EffectValueInfo((decimal)param.intonationScale , 0.00M, 2.00M, 0.01M)},
-                                    { EnumVoiceEffect.PrePhonemeLength, new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)},
-                                    { EnumVoiceEffect.PostPhonemeLength, new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)}
+                                    { EnumVoiceEffect.volume,     new EffectValueInfo((decimal)param.volumeScale , 0.00M, 2.00M, 0.01M)},
+                                    { EnumVoiceEffect.speed,     new EffectValueInfo((decimal)param.speedScale  , 0.50M, 2.00M, 0.01M)},
+                                    { EnumVoiceEffect.pitch,      new EffectValueInfo((decimal)param.pitchScale  , (-0.15M), 0.15M, 0.01M)},
+                                    { EnumVoiceEffect.intonation,      new EffectValueInfo((decimal)param.intonationScale , 0.00M, 2.00M, 0.01M)},
+                                    { EnumVoiceEffect.prephoneme, new EffectValueInfo((decimal)param.prePhonemeLength, 0.00M, 1.50M, 0.01M)},
+                                    { EnumVoiceEffect.postphoneme, new EffectValueInfo((decimal)param.postPhonemeLength, 0.00M, 1.50M, 0.01M)}
 
 
 
@@ -315,12 +315,12 @@ namespace ScDriver.VoiceVoxNemo2nd
                 // 発声実行（プレイ）
                 var param = new VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PitchShift].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.SpeechSpeed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.VolumeLevel].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PrePhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
 
                 VoiceVoxNemoTalkProxy.PlayDeviceName = PlayDeviceName;
@@ -365,12 +365,12 @@ namespace ScDriver.VoiceVoxNemo2nd
                 // 発声実行（プレイ）
                 var param = new VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PitchShift].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.SpeechSpeed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.VolumeLevel].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PrePhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
                 // The lines are joined with no separator, so they are sent to the engine as a
                 // single utterance.
@@ -415,12 +415,12 @@ namespace ScDriver.VoiceVoxNemo2nd
                     // 発声実行（プレイ）
                     var param = new VoiceVoxParams()
                     {
-                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PitchShift].value),
-                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.SpeechSpeed].value),
-                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.VolumeLevel].value),
-                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PrePhonemeLength].value),
-                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
 
                     };
                     VoiceVoxNemoTalkProxy.PlayDeviceName = PlayDeviceName;
@@ -465,12 +465,12 @@ namespace ScDriver.VoiceVoxNemo2nd
                     // 発声実行（プレイ）
                     var param = new VoiceVoxParams()
                     {
-                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PitchShift].value),
-                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.SpeechSpeed].value),
-                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.VolumeLevel].value),
-                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PrePhonemeLength].value),
-                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                        intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                        pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                        speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                        volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                        prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                        postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                     };
                     var buf = string.Join("", talkTexts);
                     VoiceVoxNemoTalkProxy.PlayDeviceName = PlayDeviceName;
@@ -506,12 +506,12 @@ namespace ScDriver.VoiceVoxNemo2nd
             {
                 var prms = new VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PitchShift].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.SpeechSpeed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.VolumeLevel].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PrePhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
 
                 };
                 VoiceVoxNemoTalkProxy.Save(avatorselect, prms, talkText, saveFilename);
@@ -542,12 +542,12 @@ namespace ScDriver.VoiceVoxNemo2nd
             {
                 var prms = new VoiceVoxParams()
                 {
-                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.Intonation].value),
-                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PitchShift].value),
-                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.SpeechSpeed].value),
-                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.VolumeLevel].value),
-                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PrePhonemeLength].value),
-                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.PostPhonemeLength].value),
+                    intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
+                    pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
+                    speedScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value),
+                    volumeScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value),
+                    prePhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.prephoneme].value),
+                    postPhonemeLength = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.postphoneme].value),
 
                 };
                 var buf = string.Join("", talkTexts);

@@ -90,7 +90,7 @@ namespace ScDriver.VvoxBase
             {
                 host = URITable[prod].Host;
                 port = URITable[prod].Port;
-                // Gives "/" for a root address such as port 50021, and "/v1" for the aivis_speech
+                // Gives "/" for a root address such as port 50021, and "/v1" for the CoeiroInkV2
                 // entries.
                 path = URITable[prod].AbsolutePath;
             }
@@ -145,22 +145,22 @@ namespace ScDriver.VvoxBase
 
         private UriManage()
         {
-            // Each engine and its nemo variant share one port.
+            // Each first instance and its 2nd share one port.
             URITable = new Dictionary<EnumScDriver, Uri>() {
-                { EnumScDriver.voicevox, new Uri("http://127.0.0.1:50021") },
-                { EnumScDriver.voicevox_nemo, new Uri("http://127.0.0.1:50021") },
-                { EnumScDriver.voicevox_triple, new Uri("http://127.0.0.1:50121") },
-                { EnumScDriver.voicevox_triple_nemo, new Uri("http://127.0.0.1:50121") },
-                { EnumScDriver.vvox_versaria, new Uri("http://127.0.0.1:50073") },
-                { EnumScDriver.vvox_versaria_nemo, new Uri("http://127.0.0.1:50073") },
-                { EnumScDriver.aivis_speech, new Uri("http://127.0.0.1:50032/v1") },
-                { EnumScDriver.aivis_speech_nemo, new Uri("http://127.0.0.1:50032/v1") },
-                { EnumScDriver.koeiromap, new Uri("http://127.0.0.1:50025") },
-                { EnumScDriver.koeiromap_nemo, new Uri("http://127.0.0.1:50025") },
-                { EnumScDriver.sharevox, new Uri("http://127.0.0.1:49540") },
-                { EnumScDriver.sharevox_nemo, new Uri("http://127.0.0.1:49540") },
-                { EnumScDriver.a6vocematerial, new Uri("http://127.0.0.1:10101") },
-                { EnumScDriver.a6vocematerial_nemo, new Uri("http://127.0.0.1:10101") },
+                { EnumScDriver.ScDrvVoiceVox, new Uri("http://127.0.0.1:50021") },
+                { EnumScDriver.ScDrvVoiceVox2nd, new Uri("http://127.0.0.1:50021") },
+                { EnumScDriver.ScDrvVoiceVoxNemo, new Uri("http://127.0.0.1:50121") },
+                { EnumScDriver.ScDrvVoiceVoxNemo2nd, new Uri("http://127.0.0.1:50121") },
+                { EnumScDriver.ScDrvLmRoid, new Uri("http://127.0.0.1:50073") },
+                { EnumScDriver.ScDrvLmRoid2nd, new Uri("http://127.0.0.1:50073") },
+                { EnumScDriver.ScDrvCoeiroInkV2, new Uri("http://127.0.0.1:50032/v1") },
+                { EnumScDriver.ScDrvCoeiroInkV22nd, new Uri("http://127.0.0.1:50032/v1") },
+                { EnumScDriver.ScDrvShareVox, new Uri("http://127.0.0.1:50025") },
+                { EnumScDriver.ScDrvShareVox2nd, new Uri("http://127.0.0.1:50025") },
+                { EnumScDriver.ScDrvITvoice, new Uri("http://127.0.0.1:49540") },
+                { EnumScDriver.ScDrvITvoice2nd, new Uri("http://127.0.0.1:49540") },
+                { EnumScDriver.ScDrvAivisSpeech, new Uri("http://127.0.0.1:10101") },
+                { EnumScDriver.ScDrvAivisSpeech2nd, new Uri("http://127.0.0.1:10101") },
             };
 
             // Copied after the table is filled, so later ChangeURI calls never alter the defaults.

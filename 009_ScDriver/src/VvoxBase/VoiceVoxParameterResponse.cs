@@ -76,3 +76,39 @@ namespace ScDriver.VvoxBase
         public string version { get; set; }
     }
 }
+
+namespace ScDriver.VvoxBase
+{
+    /// <summary>
+    /// モーラ情報
+    /// </summary>
+    [DataContract]
+    public class VoiceVoxMora
+    {
+        [DataMember]
+        public string text { get; set; }
+
+        [DataMember]
+        public string consonant { get; set; }
+
+        [DataMember]
+        public double? consonant_length { get; set; }
+
+        [DataMember]
+        public string vowel { get; set; }
+
+        [DataMember]
+        public double vowel_length { get; set; }
+
+        [DataMember]
+        public double pitch { get; set; }
+    }
+
+    /// <summary>
+    /// 無音モーラ情報
+    /// </summary>
+    [DataContract]
+    public class VoiceVoxPauseMora : VoiceVoxMora
+    {
+    }
+}

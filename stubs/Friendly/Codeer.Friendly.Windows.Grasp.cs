@@ -1,5 +1,6 @@
 // Stand-in for Codeer.Friendly.Windows.Grasp (not served by NuGet): windows of the attached
-// process, found from its top-most window by z-order index paths.
+// process, found from its top-most window by z-order index paths (WPF elements by their index
+// path in the logical tree), and the modal windows it opens.
 using Codeer.Friendly.Windows;
 
 namespace Codeer.Friendly.Windows.Grasp
@@ -16,6 +17,26 @@ namespace Codeer.Friendly.Windows.Grasp
         public WindowControl IdentifyFromZIndex(params int[] zIndex)
         {
             throw Unavailable.Remote("WindowControl.IdentifyFromZIndex");
+        }
+
+        public AppVar IdentifyFromLogicalTreeIndex(params int[] index)
+        {
+            throw Unavailable.Remote("WindowControl.IdentifyFromLogicalTreeIndex");
+        }
+
+        public WindowControl WaitForNextModal()
+        {
+            throw Unavailable.Remote("WindowControl.WaitForNextModal");
+        }
+
+        public void SetWindowText(string text)
+        {
+            throw Unavailable.Remote("WindowControl.SetWindowText");
+        }
+
+        public void EmulateClick()
+        {
+            throw Unavailable.Remote("WindowControl.EmulateClick");
         }
     }
 }

@@ -22,6 +22,7 @@ namespace Ong.Friendly.FormsStandardControls
     public class FormsTextBox
     {
         public FormsTextBox(WindowControl window) { throw Unavailable.Remote("FormsTextBox"); }
+        public string Text { get { throw Unavailable.Remote("FormsTextBox.Text"); } }
         public void EmulateChangeText(string text) { throw Unavailable.Remote("FormsTextBox.EmulateChangeText"); }
     }
 
@@ -49,5 +50,7 @@ namespace Ong.Friendly.FormsStandardControls
     public class FormsButton
     {
         public FormsButton(WindowControl window) { throw Unavailable.Remote("FormsButton"); }
+        public bool Enabled { get { throw Unavailable.Remote("FormsButton.Enabled"); } }
+        public void EmulateClick(Async async) { throw Unavailable.Remote("FormsButton.EmulateClick"); }
     }
 }

@@ -7,5 +7,37 @@ namespace RM.Friendly.WPFStandardControls
     public class WPFSlider
     {
         public WPFSlider(AppVar slider) { throw Unavailable.Remote("WPFSlider"); }
+        public double Value { get { throw Unavailable.Remote("WPFSlider.Value"); } }
+        public double Minimum { get { throw Unavailable.Remote("WPFSlider.Minimum"); } }
+        public double Maximum { get { throw Unavailable.Remote("WPFSlider.Maximum"); } }
+        public void EmulateChangeValue(double value) { throw Unavailable.Remote("WPFSlider.EmulateChangeValue"); }
+    }
+
+    public class WPFTabControl
+    {
+        public WPFTabControl(AppVar tabControl) { throw Unavailable.Remote("WPFTabControl"); }
+        public int ItemCount { get { throw Unavailable.Remote("WPFTabControl.ItemCount"); } }
+        public void EmulateChangeSelectedIndex(int index) { throw Unavailable.Remote("WPFTabControl.EmulateChangeSelectedIndex"); }
+    }
+
+    public class WPFListBox
+    {
+        public WPFListBox(AppVar listBox) { throw Unavailable.Remote("WPFListBox"); }
+        public int ItemCount { get { throw Unavailable.Remote("WPFListBox.ItemCount"); } }
+        public string GetItemText(int index) { throw Unavailable.Remote("WPFListBox.GetItemText"); }
+        public void EmulateChangeSelectedIndex(int index) { throw Unavailable.Remote("WPFListBox.EmulateChangeSelectedIndex"); }
+    }
+
+    public class WPFTextBox
+    {
+        public WPFTextBox(AppVar textBox) { throw Unavailable.Remote("WPFTextBox"); }
+        public void EmulateChangeText(string text) { throw Unavailable.Remote("WPFTextBox.EmulateChangeText"); }
+    }
+
+    public class WPFButtonBase
+    {
+        public WPFButtonBase(AppVar button) { throw Unavailable.Remote("WPFButtonBase"); }
+        public bool IsEnabled { get { throw Unavailable.Remote("WPFButtonBase.IsEnabled"); } }
+        public void EmulateClick(Async async) { throw Unavailable.Remote("WPFButtonBase.EmulateClick"); }
     }
 }

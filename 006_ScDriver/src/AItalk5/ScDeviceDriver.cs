@@ -1,0 +1,20 @@
+namespace ScDriver.AItalk5
+{
+    /// <summary>
+    /// AITalk5 ドライバ。画面構成が VOICEROID2 と同じなので、動作は VOICEROID2 ドライバのまま定数だけが異なる。
+    /// </summary>
+    public class ScDeviceDriver : ScDriver.VOICEROID2.ScDeviceDriver, IScBaseDriver
+    {
+        private const string DrvName = "AITalk5.Driver@voicedriver.example";
+        private const string DrvVersion = "20250101/c";
+        private const string DrvProdName = "AITalk5";
+        private const int CidBase = 7000;
+        private const int MaxAvators = 1000;     // 次のドライバのCidBaseを越えない
+        private const string MainWindowTitle = @"^AITalk5";
+
+        public ScDeviceDriver(ScSpeakerDefinition[] list)
+            : base(list, DrvName, DrvVersion, DrvProdName, CidBase, MaxAvators, MainWindowTitle)
+        {
+        }
+    }
+}

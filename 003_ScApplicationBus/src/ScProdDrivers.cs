@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ScDriver;
+using VvoxBase = ScDriver.VvoxBase;
 using System.Threading.Tasks;
 
 namespace ScApplicationBus
@@ -124,7 +125,7 @@ namespace ScApplicationBus
                         switch (item.Key)
                         {
                             //VOICEROID
-                            case EnumScDriver.VoiceroidInterface:
+                            case EnumScDriver.ScDrvVoiceroidEx:
                                 // When the product has no entry in lookup the driver gets an empty
                                 // fixed list instead of a missing one; the same rule holds for
                                 // every driver below that takes a list.
@@ -133,9 +134,9 @@ namespace ScApplicationBus
                                 else
                                     DriverList.Add(item.Key, new ScDriver.VoiceroidEx.ScDeviceDriver(new ScSpeakerDefinition[0]));
                                 break;
-                            // Voiceroid2Interface reads the "Voiceroid2" lookup key, a different
+                            // ScDrvVoiceroid2 reads the "Voiceroid2" lookup key, a different
                             // key from the "VoiceroidEx" one the case above reads.
-                            case EnumScDriver.Voiceroid2Interface:
+                            case EnumScDriver.ScDrvVoiceroid2:
                                 if (lookup.ContainsKey("Voiceroid2"))
                                     DriverList.Add(item.Key, new ScDriver.VOICEROID2.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["Voiceroid2"])));
                                 else
@@ -143,7 +144,7 @@ namespace ScApplicationBus
                                 break;
 
                             //ゆかりねっと
-                            case EnumScDriver.GynoidTalkInterface:
+                            case EnumScDriver.ScDrvGynoidTalk:
                                 if (lookup.ContainsKey("GynoidTalk"))
                                     DriverList.Add(item.Key, new ScDriver.GynoidTalk.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["GynoidTalk"])));
                                 else
@@ -151,10 +152,10 @@ namespace ScApplicationBus
                                 break;
 
                             //A.I.VOICEドライバ
-                            case EnumScDriver.AIVoiceEditorInterface:
+                            case EnumScDriver.ScDrvAIVoice:
                             // Both A.I.VOICE editor ids build the same driver class from the one
                             // "AIVoice" lookup entry, each under its own DriverList key.
-                            case EnumScDriver.AIVoiceEditor2Interface:
+                            case EnumScDriver.ScDrvAIVoiceAPI:
                                 if (lookup.ContainsKey("AIVoice"))
                                     DriverList.Add(item.Key, new ScDriver.AiVoiceEditor.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["AIVoice"])));
                                 else
@@ -162,14 +163,14 @@ namespace ScApplicationBus
                                 break;
 
                             //CeVIO ドライバ
-                            case EnumScDriver.CeVIOInterface:
+                            case EnumScDriver.ScDrvCevio:
                                 if(lookup.ContainsKey("CeVIOCS"))
                                     DriverList.Add(item.Key, new ScDriver.CeVio.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["CeVIOCS"])));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.CeVio.ScDeviceDriver(new ScSpeakerDefinition[0]));
                                 break;
                             //CeVIO AI ドライバ
-                            case EnumScDriver.CeVIOAIInterface:
+                            case EnumScDriver.ScDrvCevioAI:
                                 if(lookup.ContainsKey("CeVIOAI"))
                                     DriverList.Add(item.Key, new ScDriver.CeVioAi.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["CeVIOAI"])));
                                 else
@@ -177,13 +178,13 @@ namespace ScApplicationBus
                                 break;
 
                             //VOICEVOX
-                            case EnumScDriver.VoiceVoxInterface:
+                            case EnumScDriver.ScDrvVoiceVox:
                                 if(lookup.ContainsKey("VoiceVox"))
                                     DriverList.Add(item.Key, new ScDriver.VoiceVox.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["VoiceVox"]), UriManager.GetURIString(item.Key)));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.VoiceVox.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
-                            case EnumScDriver.VoiceVox2ndInterface:
+                            case EnumScDriver.ScDrvVoiceVox2nd:
                                 // The 2nd instance reads the same "VoiceVox" lookup key as the
                                 // first, so both instances are given the same fixed character
                                 // list.
@@ -194,14 +195,14 @@ namespace ScApplicationBus
                                 break;
 
                             //VOICEVOX ナノめも版
-                            case EnumScDriver.VoiceVoxNemoInterface:
+                            case EnumScDriver.ScDrvVoiceVoxNemo:
                                 if (lookup.ContainsKey("VoiceVoxNemo"))
                                     DriverList.Add(item.Key, new ScDriver.VoiceVoxNemo.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["VoiceVoxNemo"]), UriManager.GetURIString(item.Key)));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.VoiceVoxNemo.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
 
-                            case EnumScDriver.VoiceVoxNemo2ndInterface:
+                            case EnumScDriver.ScDrvVoiceVoxNemo2nd:
                                 // The 2nd Nemo instance shares the "VoiceVoxNemo" lookup entry
                                 // with the first.
                                 if (lookup.ContainsKey("VoiceVoxNemo"))
@@ -210,15 +211,23 @@ namespace ScApplicationBus
                                     DriverList.Add(item.Key, new ScDriver.VoiceVoxNemo2nd.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
 
+                            //COEIROINK
+                            case EnumScDriver.ScDrvCoeiroInk:
+                                if (lookup.ContainsKey("CoeiroInk"))
+                                    DriverList.Add(item.Key, new ScDriver.CoeiroInk.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["CoeiroInk"])));
+                                else
+                                    DriverList.Add(item.Key, new ScDriver.CoeiroInk.ScDeviceDriver(new ScSpeakerDefinition[0]));
+                                break;
+
                             //COE!RO!N!KイA Ver.2
-                            case EnumScDriver.CoeiroInkInterfaceV2:
+                            case EnumScDriver.ScDrvCoeiroInkV2:
                                 if (lookup.ContainsKey("CoeiroInkv2"))
                                     DriverList.Add(item.Key, new ScDriver.CoeiroInkv2.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["CoeiroInkv2"]), UriManager.GetURIString(item.Key)));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.CoeiroInkv2.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
 
-                            case EnumScDriver.CoeiroInkv22ndInterface:
+                            case EnumScDriver.ScDrvCoeiroInkV22nd:
                                 // Both CoeiroInk v2 instances read the same "CoeiroInkv2" lookup
                                 // entry.
                                 if (lookup.ContainsKey("CoeiroInkv2"))
@@ -228,14 +237,14 @@ namespace ScApplicationBus
                                 break;
 
                             //ｺﾞﾆｮﾗｲﾌ
-                            case EnumScDriver.LmRoidInterface:
+                            case EnumScDriver.ScDrvLmRoid:
                                 if (lookup.ContainsKey("LmRoid"))
                                     DriverList.Add(item.Key, new ScDriver.LmRoid.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["LmRoid"]), UriManager.GetURIString(item.Key)));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.LmRoid.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
 
-                            case EnumScDriver.LmRoid2ndInterface:
+                            case EnumScDriver.ScDrvLmRoid2nd:
                                 // Both LmRoid instances read the same "LmRoid" lookup entry.
                                 if (lookup.ContainsKey("LmRoid"))
                                     DriverList.Add(item.Key, new ScDriver.LmRoid2nd.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["LmRoid"]), UriManager.GetURIString(item.Key)));
@@ -244,14 +253,14 @@ namespace ScApplicationBus
                                 break;
 
                             //ｼｪｭｰﾎﾞﾎﾞ
-                            case EnumScDriver.ShareVoxInterface:
+                            case EnumScDriver.ScDrvShareVox:
                                 if (lookup.ContainsKey("ShareVox"))
                                     DriverList.Add(item.Key, new ScDriver.ShareVox.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["ShareVox"]), UriManager.GetURIString(item.Key)));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.ShareVox.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
 
-                            case EnumScDriver.ShareVox2ndInterface:
+                            case EnumScDriver.ScDrvShareVox2nd:
                                 // Both ShareVox instances read the same "ShareVox" lookup entry.
                                 if (lookup.ContainsKey("ShareVox"))
                                     DriverList.Add(item.Key, new ScDriver.ShareVox2nd.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["ShareVox"]), UriManager.GetURIString(item.Key)));
@@ -260,14 +269,14 @@ namespace ScApplicationBus
                                 break;
 
                             //ITVOICE
-                            case EnumScDriver.ItvoiceInterface:
+                            case EnumScDriver.ScDrvITvoice:
                                 if (lookup.ContainsKey("Itavoice"))
                                     DriverList.Add(item.Key, new ScDriver.Itvoice.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["Itavoice"]), UriManager.GetURIString(item.Key)));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.Itvoice.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
 
-                            case EnumScDriver.Itvoice2ndInterface:
+                            case EnumScDriver.ScDrvITvoice2nd:
                                 // Both Itvoice instances read the same "Itavoice" lookup entry;
                                 // the key is spelled differently from the driver namespace.
                                 if (lookup.ContainsKey("Itavoice"))
@@ -277,7 +286,7 @@ namespace ScApplicationBus
                                 break;
 
                             //VOICEPEAK
-                            case EnumScDriver.VoicePeakInterface:
+                            case EnumScDriver.ScDrvVoicePeak:
                                 // This is the only driver whose messages are hooked into
                                 // DrvMessage, so only its messages come back through GetLogs.
                                 if (lookup.ContainsKey("Voicepeak"))
@@ -288,13 +297,13 @@ namespace ScApplicationBus
                                 break;
 
                             //棒読みちゃん
-                            case EnumScDriver.BouyomiChanInterface:
+                            case EnumScDriver.ScDrvBouyomiChan:
                                 // This driver takes no fixed character list, so any lookup entry
                                 // for it goes unused.
                                 DriverList.Add(item.Key, new ScDriver.BouyomiChan.ScDeviceDriver());
                                 break;
 
-                            case EnumScDriver.SofTalkInterface:
+                            case EnumScDriver.ScDrvSofTalk:
                                 if (lookup.ContainsKey("SofTalk"))
                                     DriverList.Add(item.Key, new ScDriver.SofTalk.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["SofTalk"])));
                                 else
@@ -302,7 +311,7 @@ namespace ScApplicationBus
                                 break;
 
                             //AI Talk3
-                            case EnumScDriver.AItalk3Interface:
+                            case EnumScDriver.ScDrvAItalk3:
                                 if (lookup.ContainsKey("AITalk3"))
                                     DriverList.Add(item.Key, new ScDriver.AItalk3.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["AITalk3"])));
                                 else
@@ -310,7 +319,7 @@ namespace ScApplicationBus
                                 break;
 
                             //AI Talk3 関西弁
-                            case EnumScDriver.AItalk3KansaiBenInterface:
+                            case EnumScDriver.ScDrvAItalk3Kansai:
                                 if(lookup.ContainsKey("AITalk3Kansai"))
                                     DriverList.Add(item.Key, new ScDriver.AItalk3Kansai.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["AITalk3Kansai"])));
                                 else
@@ -318,7 +327,7 @@ namespace ScApplicationBus
                                 break;
 
                             //AI Talk5
-                            case EnumScDriver.AITalk5Interface:
+                            case EnumScDriver.ScDrvAItalk5:
                                 if (lookup.ContainsKey("AITalk5"))
                                     DriverList.Add(item.Key, new ScDriver.AItalk5.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["AITalk5"])));
                                 else
@@ -326,14 +335,14 @@ namespace ScApplicationBus
                                 break;
 
                             //AivisSpeech
-                            case EnumScDriver.AivisSpeechInterface:
+                            case EnumScDriver.ScDrvAivisSpeech:
                                 if (lookup.ContainsKey("AivisSpeech"))
                                     DriverList.Add(item.Key, new ScDriver.AivisSpeech.ScDeviceDriver(CreateAvatorFixList(item.Key, lookup["AivisSpeech"]), UriManager.GetURIString(item.Key)));
                                 else
                                     DriverList.Add(item.Key, new ScDriver.AivisSpeech.ScDeviceDriver(new ScSpeakerDefinition[0], UriManager.GetURIString(item.Key)));
                                 break;
 
-                            case EnumScDriver.AivisSpeech2ndInterface:
+                            case EnumScDriver.ScDrvAivisSpeech2nd:
                                 // Both AivisSpeech instances read the same "AivisSpeech" lookup
                                 // entry.
                                 if (lookup.ContainsKey("AivisSpeech"))
@@ -343,20 +352,20 @@ namespace ScApplicationBus
                                 break;
 
                             //SAPI5
-                            case EnumScDriver.SAPI5Interface:
+                            case EnumScDriver.ScDrvSAPI5:
                                 // SAPI5 takes no fixed character list and no URI.
                                 DriverList.Add(item.Key, new ScDriver.SAPI5.ScDeviceDriver());
                                 break;
 
-                            case EnumScDriver.SAPI4:
-                                // The SAPI4 id builds the SAPI5 driver class, stored under the
-                                // SAPI4 key.
+                            case EnumScDriver.ScDrvSAPI5_64:
+                                // The 64-bit SAPI5 id builds the same SAPI5 driver class, stored
+                                // under its own key.
                                 DriverList.Add(item.Key, new ScDriver.SAPI5.ScDeviceDriver());
                                 break;
 
-                            case EnumScDriver.SAPI4_Tetsu:
-                            case EnumScDriver.SAPI4_Dechi:
-                            case EnumScDriver.SAPI5_Sayoko:
+                            case EnumScDriver.ScDrvSpeechPlatform:
+                            case EnumScDriver.ScDrvSpeechPlatform_64:
+                            case EnumScDriver.ScDrvSoundEffect:
                             // These ids and any unknown value add nothing to DriverList, so they
                             // produce no characters even when selected.
                             default:

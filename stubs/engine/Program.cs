@@ -138,12 +138,7 @@ namespace EngineStub
                 else if (post == "synthesis")
                 {
                     AudioQuery query;
-                    using (var reader = new StreamReader(req.InputStream, Encoding.UTF8))
-                    {
-                        // A client serializing a derived type adds "__type"; this stand-in knows no such type.
-                        var json = Regex.Replace(reader.ReadToEnd(), "\"__type\"\\s*:\\s*\"[^\"]*\"\\s*,?", "");
-                        query = (AudioQuery)new DataContractJsonSerializer(typeof(AudioQuery)).ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
-                    }
+                    query = (AudioQuery)new DataContractJsonSerializer(typeof(AudioQuery)).ReadObject(req.InputStream);
                     var wav = Synthesize(query, out double seconds, out int frames, out double hz, out double amplitude);
                     res.ContentType = "audio/wav";
                     res.ContentLength64 = wav.Length;

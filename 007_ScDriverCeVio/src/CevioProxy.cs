@@ -25,6 +25,20 @@ namespace ScDriver.CeVio
 				CevioTalkerProd = null;
 			}
 		}
+		/// <summary>
+		/// 別の Talker クラス（CeVIO AI など）を ProgID で指定する。生成に失敗した時は上と同じ
+		/// </summary>
+		public CevioProxy(string progId)
+		{
+			try
+			{
+				CevioTalkerProd = Activator.CreateInstance(Type.GetTypeFromProgID(progId));
+			}
+			catch (Exception ex)
+			{
+				CevioTalkerProd = null;
+			}
+		}
 		public string[] AvailableCasts
 		{
 			get

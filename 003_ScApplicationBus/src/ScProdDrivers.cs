@@ -16,7 +16,16 @@ namespace ScApplicationBus
         /// <summary>
         /// プロダクトドライバ初期化時に生成するドライバの一覧。キー=ドライバ識別子
         /// </summary>
-        private Dictionary<EnumScDriver, ScBaseDriver> DriverList = new Dictionary<EnumScDriver, ScBaseDriver>();
+        private LockedDriverList DriverList = new LockedDriverList();
+
+        /// <summary>
+        /// 並列に初期化するタスクからの追加と参照を排他する一覧
+        /// </summary>
+        private class LockedDriverList : Dictionary<EnumScDriver, ScBaseDriver>
+        {
+            public new void Add(EnumScDriver key, ScBaseDriver value) { lock (this) base.Add(key, value); }
+            public new ScBaseDriver this[EnumScDriver key] { get { lock (this) return base[key]; } }
+        }
 
         /// <summary>
         /// CIDから、アバターを使っているドライバを逆引きするためのリスト。キー=CID
@@ -119,9 +128,9 @@ namespace ScApplicationBus
                     //非同期で選択されたドライバをメモリへロード
                     var tempTask = new Task(delegate
                     {
-                        // Each task adds to the shared DriverList, which is a plain Dictionary,
-                        // while the other tasks are doing the same at the same moment; nothing in
-                        // this method serialises those Add calls.
+                        // Each task adds to the shared DriverList while the other tasks are doing
+                        // the same at the same moment; its Add takes a lock, so those calls are
+                        // serialised.
                         switch (item.Key)
                         {
                             //VOICEROID

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace PetitGate.Tests
 {
+    [Collection("UriManage")]
     public class ScDriverTests
     {
         public static TheoryData<string, string, int, int> HttpDrivers => new TheoryData<string, string, int, int>

@@ -231,7 +231,8 @@ namespace ScDriver.AItalk3
         /// 製品のプロセス取得
         /// </summary>
         /// <returns>製品のプロセス（見つからなければnull）</returns>
-        private System.Diagnostics.Process GetProductProcess(string mainWindowTitle)
+        /// <remarks>SofTalk と VOICEROID2 のドライバもこれで探す</remarks>
+        internal static System.Diagnostics.Process GetProductProcess(string mainWindowTitle)
         {
             const int maxRetries = 3;
             const int retryInterval = 500;

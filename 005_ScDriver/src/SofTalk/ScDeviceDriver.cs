@@ -96,7 +96,7 @@ namespace ScDriver.SofTalk
             }
             ScSpeakerDefinition[] names = AvatorFixList ?? new ScSpeakerDefinition[0];
 
-            SofTalkProcess = GetSofTalkProcess();
+            SofTalkProcess = ScDriver.AItalk3.ScDeviceDriver.GetProductProcess(MainWindowTitle);
             try
             {
                 // When no matching window is found, the driver is left with no voices.
@@ -214,45 +214,6 @@ namespace ScDriver.SofTalk
         public void Dispose()
         {
             Dispose(true);
-        }
-
-        /// <summary>
-        /// SofTalkプロセス取得
-        /// </summary>
-        /// <returns>SofTalkプロセス（見つからなければnull）</returns>
-        private System.Diagnostics.Process GetSofTalkProcess()
-        {
-            const int maxRetries = 3;
-            const int retryInterval = 500;
-            Process? softalkProcess = null;
-
-            // Up to 3 scans are made with 500 ms between them.
-            for (int retry = 0; retry < maxRetries; retry++)
-            {
-                foreach (Process proc in Process.GetProcesses())
-                {
-                    // Processes without a main window are skipped (their title may be null).
-                    if (proc.MainWindowHandle != IntPtr.Zero &&
-                        System.Text.RegularExpressions.Regex.IsMatch(proc.MainWindowTitle, MainWindowTitle))
-                    {
-                        softalkProcess = proc;
-                        break;
-                    }
-                }
-
-                if (softalkProcess != null)
-                {
-                    break;
-                }
-
-                if (retry < maxRetries - 1)
-                {
-                    // 500mSec待機
-                    System.Threading.Thread.Sleep(retryInterval);
-                }
-            }
-
-            return softalkProcess;
         }
 
         /// <summary>

@@ -118,7 +118,7 @@ namespace ScDriver.VOICEROID2
             }
             ScSpeakerDefinition[] names = AvatorFixList ?? new ScSpeakerDefinition[0];
 
-            ProductProcess = GetProductProcess(mainWindowTitle);
+            ProductProcess = ScDriver.AItalk3.ScDeviceDriver.GetProductProcess(mainWindowTitle);
             try
             {
                 // When no matching window is found, the driver is left with no voices.
@@ -258,45 +258,6 @@ namespace ScDriver.VOICEROID2
         public void Dispose()
         {
             Dispose(true);
-        }
-
-        /// <summary>
-        /// 製品のプロセス取得
-        /// </summary>
-        /// <returns>製品のプロセス（見つからなければnull）</returns>
-        private System.Diagnostics.Process GetProductProcess(string mainWindowTitle)
-        {
-            const int maxRetries = 3;
-            const int retryInterval = 500;
-            Process? productProcess = null;
-
-            // Up to 3 scans are made with 500 ms between them.
-            for (int retry = 0; retry < maxRetries; retry++)
-            {
-                foreach (Process proc in Process.GetProcesses())
-                {
-                    // Processes without a main window are skipped (their title may be null).
-                    if (proc.MainWindowHandle != IntPtr.Zero &&
-                        System.Text.RegularExpressions.Regex.IsMatch(proc.MainWindowTitle, mainWindowTitle))
-                    {
-                        productProcess = proc;
-                        break;
-                    }
-                }
-
-                if (productProcess != null)
-                {
-                    break;
-                }
-
-                if (retry < maxRetries - 1)
-                {
-                    // 500mSec待機
-                    System.Threading.Thread.Sleep(retryInterval);
-                }
-            }
-
-            return productProcess;
         }
 
         /// <summary>

@@ -1,20 +1,12 @@
 // Stand-in for Codeer.Friendly.Dynamic (not served by NuGet): late-bound access to the objects
-// behind a window of the attached process.
-using Codeer.Friendly.Windows.Grasp;
-using Ong.Friendly.FormsStandardControls;
-
+// behind a window or control of the attached process.
 namespace Codeer.Friendly.Dynamic
 {
     public static class FriendlyDynamicExtensions
     {
-        public static dynamic Dynamic(this WindowControl window)
+        public static dynamic Dynamic(this IAppVarOwner owner)
         {
-            throw Unavailable.Remote("WindowControl.Dynamic");
-        }
-
-        public static dynamic Dynamic(this FormsToolStrip toolStrip)
-        {
-            throw Unavailable.Remote("FormsToolStrip.Dynamic");
+            throw Unavailable.Remote("Dynamic");
         }
     }
 }

@@ -1,13 +1,17 @@
 // Stand-in for Codeer.Friendly.Windows.Grasp (not served by NuGet): windows of the attached
 // process, found from its top-most window by z-order index paths (WPF elements by their index
-// path in the logical tree), and the modal windows it opens.
+// path in the logical tree), the modal windows it opens, and window messages sent to them.
+using System;
+using Codeer.Friendly;
 using Codeer.Friendly.Windows;
 
 namespace Codeer.Friendly.Windows.Grasp
 {
-    public class WindowControl
+    public class WindowControl : IAppVarOwner
     {
         WindowControl() { }
+
+        public AppVar AppVar { get { throw Unavailable.Remote("WindowControl.AppVar"); } }
 
         public static WindowControl FromZTop(WindowsAppFriend app)
         {
@@ -34,9 +38,9 @@ namespace Codeer.Friendly.Windows.Grasp
             throw Unavailable.Remote("WindowControl.SetWindowText");
         }
 
-        public void EmulateClick()
+        public IntPtr SendMessage(int message, IntPtr wparam, IntPtr lparam)
         {
-            throw Unavailable.Remote("WindowControl.EmulateClick");
+            throw Unavailable.Remote("WindowControl.SendMessage");
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Codeer.Friendly (not served by NuGet): the operation modifier the drivers pass to a
-// click. Nothing else of the library is used.
+// click, the values held inside the attached process and the objects that own one.
 namespace Codeer.Friendly
 {
     /// <summary>
@@ -15,5 +15,13 @@ namespace Codeer.Friendly
     public class AppVar
     {
         AppVar() { }
+    }
+
+    /// <summary>
+    /// An object that stands for a value held inside the attached process.
+    /// </summary>
+    public interface IAppVarOwner
+    {
+        AppVar AppVar { get; }
     }
 }

@@ -35,9 +35,10 @@ namespace Ong.Friendly.FormsStandardControls
         public void EmulateChangeValue(int value) { throw Unavailable.Remote("FormsTrackBar.EmulateChangeValue"); }
     }
 
-    public class FormsToolStrip
+    public class FormsToolStrip : IAppVarOwner
     {
         public FormsToolStrip(AppVar toolStrip) { throw Unavailable.Remote("FormsToolStrip"); }
+        public AppVar AppVar { get { throw Unavailable.Remote("FormsToolStrip.AppVar"); } }
     }
 
     public class FormsToolStripButton

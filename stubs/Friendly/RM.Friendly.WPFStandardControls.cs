@@ -24,8 +24,14 @@ namespace RM.Friendly.WPFStandardControls
     {
         public WPFListBox(AppVar listBox) { throw Unavailable.Remote("WPFListBox"); }
         public int ItemCount { get { throw Unavailable.Remote("WPFListBox.ItemCount"); } }
-        public string GetItemText(int index) { throw Unavailable.Remote("WPFListBox.GetItemText"); }
+        public WPFListBoxItem GetItem(int index) { throw Unavailable.Remote("WPFListBox.GetItem"); }
         public void EmulateChangeSelectedIndex(int index) { throw Unavailable.Remote("WPFListBox.EmulateChangeSelectedIndex"); }
+    }
+
+    public class WPFListBoxItem : IAppVarOwner
+    {
+        WPFListBoxItem() { }
+        public AppVar AppVar { get { throw Unavailable.Remote("WPFListBoxItem.AppVar"); } }
     }
 
     public class WPFTextBox

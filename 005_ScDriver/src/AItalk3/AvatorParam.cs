@@ -14,6 +14,7 @@ namespace ScDriver.AItalk3
     /// Every handle starts null until assigned.
     /// </summary>
     class AvatorUIParam {
+        public Codeer.Friendly.Windows.Grasp.WindowControl MainWindow = null;
         public Codeer.Friendly.Windows.Grasp.WindowControl TalkTextBox = null;
         public FormsButton PlayButton = null;
         public FormsButton SaveButton = null;

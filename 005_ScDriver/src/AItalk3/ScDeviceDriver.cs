@@ -13,8 +13,8 @@ namespace ScDriver.AItalk3
 
     /// <summary>
     /// ソフトウェアドライバ
-    /// ScBaseDriverを継承する。同じ画面構成の製品（AITalk3 関西風、VOICEROID+ EX、GynoidTalk）は
-    /// このクラスを継承して定数（ドライバ名・CidBase・ウインドウタイトル）だけを渡す。
+    /// ScBaseDriverを継承する。同じ画面構成の製品（AITalk3 関西風、VOICEROID+ EX）は
+    /// このクラスを継承して定数（ドライバ名・CidBase・ウインドウタイトル）を渡す。
     /// </summary>
     public class ScDeviceDriver : ScBaseDriver, IScBaseDriver
     {
@@ -39,8 +39,8 @@ namespace ScDriver.AItalk3
         //メインウインドウのタイトル（AITalk3 関西風のウインドウは除く）
         private const string MainWindowTitle = @"^AITalk3(?! Kansai)";
 
-        // The controls are found by their z-order index path from the main window, in the style
-        // BouyomiChan's driver uses. A change in the product's layout moves these paths.
+        // The controls are found by their z-order index path from the main window. A change in the
+        // product's layout moves these paths.
         private static readonly int[] UserListZIndex = { 0, 0, 1, 0 };
         private static readonly int[] TalkTextBoxZIndex = { 0, 1, 0 };
         private static readonly int[] PlayButtonZIndex = { 0, 1, 3 };
@@ -53,6 +53,9 @@ namespace ScDriver.AItalk3
         // 保存ダイアログのファイル名欄と保存ボタン
         private static readonly int[] SaveDialogFileNameZIndex = { 0, 0, 0 };
         private static readonly int[] SaveDialogOkZIndex = { 1 };
+
+        // ボタンを押すウインドウメッセージ（BM_CLICK）
+        internal const int BM_CLICK = 0x00F5;
 
         //処理プロセス
         private System.Diagnostics.Process ProductProcess;
@@ -105,76 +108,9 @@ namespace ScDriver.AItalk3
             }
             ScSpeakerDefinition[] names = AvatorFixList ?? new ScSpeakerDefinition[0];
 
-            ProductProcess = GetProductProcess(mainWindowTitle);
             try
             {
-                // When no matching window is found, the driver is left with no voices.
-                if (ProductProcess != null)
-                {
-                    // プロセスにアタッチ
-                    _app = new WindowsAppFriend(ProductProcess);
-                    uiTreeTop = WindowControl.FromZTop(_app);
-
-                    // ボイス一覧を取得
-                    userList = new FormsComboBox(uiTreeTop.IdentifyFromZIndex(UserListZIndex));
-
-                    // 名称リストにない話者は CidBase+1 から空いているCIDを振る
-                    int index = cidBase + 1;
-                    for (int i = 0; i < userList.ItemCount; i++)
-                    {
-                        // ボイスを選択（効果の初期値はこの選択で表示される値）
-                        userList.EmulateChangeSelect(i);
-
-                        var avatorParam = new AvatorParam();
-                        avatorParam.AvatorIndex = i;
-                        avatorParam.IndexOfUserList = i;
-                        avatorParam.DisplayIndex = int.MaxValue;
-                        avatorParam.AvatorName = userList.GetItemText(i);
-
-                        var def = names.FirstOrDefault(v => v.AvatorName == avatorParam.AvatorName);
-                        if (def != null)
-                        {
-                            avatorParam.FixedCid = def.FixedCid;
-                            avatorParam.DisplayIndex = def.DisplayIndex;
-                        }
-                        else
-                        {
-                            // Cids named in the list are skipped, and the counter stays below
-                            // the next driver's CidBase; a voice that finds no cid is left out.
-                            while (AvatorParams.ContainsKey(index) || names.Any(v => v.FixedCid == index))
-                            {
-                                index++;
-                            }
-                            if (index >= cidBase + maxAvators)
-                            {
-                                continue;
-                            }
-                            avatorParam.FixedCid = index;
-                            avatorParam.IsOutsideCidList = true;
-                            index++;
-                        }
-
-                        // Every voice points at the same shared text boxes and buttons. Only the
-                        // list selection tells voices apart.
-                        avatorParam.AvatorUI = new AvatorUIParam();
-                        avatorParam.AvatorUI.TalkTextBox = uiTreeTop.IdentifyFromZIndex(TalkTextBoxZIndex);
-                        avatorParam.AvatorUI.PlayButton = new FormsButton(uiTreeTop.IdentifyFromZIndex(PlayButtonZIndex));
-                        avatorParam.AvatorUI.SaveButton = new FormsButton(uiTreeTop.IdentifyFromZIndex(SaveButtonZIndex));
-                        avatorParam.AvatorUI.VolumeText = new FormsTextBox(uiTreeTop.IdentifyFromZIndex(VolumeTextZIndex));
-                        avatorParam.AvatorUI.SpeedText = new FormsTextBox(uiTreeTop.IdentifyFromZIndex(SpeedTextZIndex));
-                        avatorParam.AvatorUI.PitchText = new FormsTextBox(uiTreeTop.IdentifyFromZIndex(PitchTextZIndex));
-                        avatorParam.AvatorUI.IntonationText = new FormsTextBox(uiTreeTop.IdentifyFromZIndex(IntonationTextZIndex));
-
-                        // 表示されている値を初期値とする（範囲は製品の入力範囲）
-                        avatorParam.VoiceEffects_default = MakeEffects(avatorParam.AvatorUI);
-                        avatorParam.VoiceEffects = MakeEffects(avatorParam.AvatorUI);
-                        // 感情パラメタはない
-                        avatorParam.VoiceEmotions_default = new Dictionary<string, EffectValueInfo>();
-                        avatorParam.VoiceEmotions = new Dictionary<string, EffectValueInfo>();
-
-                        AvatorParams.Add(avatorParam.FixedCid, avatorParam);
-                    }
-                }
+                ScanAvators(names, cidBase, maxAvators, mainWindowTitle);
             }
             catch (Exception)
             {
@@ -201,6 +137,90 @@ namespace ScDriver.AItalk3
                 alias.VoiceEmotions_default = first.VoiceEmotions_default;
                 AvatorParams.Add(alias.FixedCid, alias);
             }
+        }
+
+        /// <summary>
+        /// 製品のウインドウを探してボイスを登録する（AITalk3 はボイス一覧の1項目が1ボイス）
+        /// </summary>
+        protected virtual void ScanAvators(ScSpeakerDefinition[] names, int cidBase, int maxAvators, string mainWindowTitle)
+        {
+            ProductProcess = GetProductProcess(mainWindowTitle);
+            // When no matching window is found, the driver is left with no voices.
+            if (ProductProcess != null)
+            {
+                // プロセスにアタッチ
+                _app = new WindowsAppFriend(ProductProcess);
+                uiTreeTop = WindowControl.FromZTop(_app);
+
+                // ボイス一覧を取得
+                userList = new FormsComboBox(uiTreeTop.IdentifyFromZIndex(UserListZIndex));
+                for (int i = 0; i < userList.ItemCount; i++)
+                {
+                    // ボイスを選択（効果の初期値はこの選択で表示される値）
+                    userList.EmulateChangeSelect(i);
+                    AddAvator(names, cidBase, maxAvators, i, userList.GetItemText(i), uiTreeTop);
+                }
+            }
+        }
+
+        /// <summary>
+        /// ウインドウの部品を持つボイスを1体登録する
+        /// </summary>
+        /// <param name="indexOfUserList">ボイス一覧での位置</param>
+        /// <param name="window">ボイスを操作するメインウインドウ</param>
+        protected void AddAvator(ScSpeakerDefinition[] names, int cidBase, int maxAvators, int indexOfUserList, string avatorName, WindowControl window)
+        {
+            var avatorParam = new AvatorParam();
+            avatorParam.AvatorIndex = indexOfUserList;
+            avatorParam.IndexOfUserList = indexOfUserList;
+            avatorParam.DisplayIndex = int.MaxValue;
+            avatorParam.AvatorName = avatorName;
+
+            var def = names.FirstOrDefault(v => v.AvatorName == avatorParam.AvatorName);
+            if (def != null)
+            {
+                avatorParam.FixedCid = def.FixedCid;
+                avatorParam.DisplayIndex = def.DisplayIndex;
+            }
+            else
+            {
+                // 名称リストにない話者は CidBase+1 から空いているCIDを振る。Cids named in the list
+                // are skipped, and the counter stays below the next driver's CidBase; a voice that
+                // finds no cid is left out.
+                int index = cidBase + 1;
+                while (AvatorParams.ContainsKey(index) || names.Any(v => v.FixedCid == index))
+                {
+                    index++;
+                }
+                if (index >= cidBase + maxAvators)
+                {
+                    return;
+                }
+                avatorParam.FixedCid = index;
+                avatorParam.IsOutsideCidList = true;
+            }
+
+            // In AITalk3 every voice points at the same shared text boxes and buttons and only the
+            // list selection tells voices apart; a product with a window per voice passes each
+            // voice its own window.
+            avatorParam.AvatorUI = new AvatorUIParam();
+            avatorParam.AvatorUI.MainWindow = window;
+            avatorParam.AvatorUI.TalkTextBox = window.IdentifyFromZIndex(TalkTextBoxZIndex);
+            avatorParam.AvatorUI.PlayButton = new FormsButton(window.IdentifyFromZIndex(PlayButtonZIndex));
+            avatorParam.AvatorUI.SaveButton = new FormsButton(window.IdentifyFromZIndex(SaveButtonZIndex));
+            avatorParam.AvatorUI.VolumeText = new FormsTextBox(window.IdentifyFromZIndex(VolumeTextZIndex));
+            avatorParam.AvatorUI.SpeedText = new FormsTextBox(window.IdentifyFromZIndex(SpeedTextZIndex));
+            avatorParam.AvatorUI.PitchText = new FormsTextBox(window.IdentifyFromZIndex(PitchTextZIndex));
+            avatorParam.AvatorUI.IntonationText = new FormsTextBox(window.IdentifyFromZIndex(IntonationTextZIndex));
+
+            // 表示されている値を初期値とする（範囲は製品の入力範囲）
+            avatorParam.VoiceEffects_default = MakeEffects(avatorParam.AvatorUI);
+            avatorParam.VoiceEffects = MakeEffects(avatorParam.AvatorUI);
+            // 感情パラメタはない
+            avatorParam.VoiceEmotions_default = new Dictionary<string, EffectValueInfo>();
+            avatorParam.VoiceEmotions = new Dictionary<string, EffectValueInfo>();
+
+            AvatorParams.Add(avatorParam.FixedCid, avatorParam);
         }
 
         /// <summary>
@@ -234,25 +254,29 @@ namespace ScDriver.AItalk3
         /// <remarks>SofTalk と VOICEROID2 のドライバもこれで探す</remarks>
         internal static System.Diagnostics.Process GetProductProcess(string mainWindowTitle)
         {
+            return GetProductProcesses(mainWindowTitle).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// メインウインドウのタイトルが合う製品のプロセスを全て取得
+        /// </summary>
+        /// <returns>製品のプロセス（見つからなければ空）</returns>
+        internal static System.Diagnostics.Process[] GetProductProcesses(string mainWindowTitle)
+        {
             const int maxRetries = 3;
             const int retryInterval = 500;
-            Process? productProcess = null;
+            Process[] productProcesses = new Process[0];
 
             // Up to 3 scans are made with 500 ms between them.
             for (int retry = 0; retry < maxRetries; retry++)
             {
-                foreach (Process proc in Process.GetProcesses())
-                {
-                    // Processes without a main window are skipped (their title may be null).
-                    if (proc.MainWindowHandle != IntPtr.Zero &&
+                // Processes without a main window are skipped (their title may be null).
+                productProcesses = Process.GetProcesses()
+                    .Where(proc => proc.MainWindowHandle != IntPtr.Zero &&
                         System.Text.RegularExpressions.Regex.IsMatch(proc.MainWindowTitle, mainWindowTitle))
-                    {
-                        productProcess = proc;
-                        break;
-                    }
-                }
+                    .ToArray();
 
-                if (productProcess != null)
+                if (productProcesses.Length != 0)
                 {
                     break;
                 }
@@ -264,7 +288,7 @@ namespace ScDriver.AItalk3
                 }
             }
 
-            return productProcess;
+            return productProcesses;
         }
 
         /// <summary>
@@ -433,7 +457,8 @@ namespace ScDriver.AItalk3
         /// </summary>
         private void AvatorSelect(int avatorIndex)
         {
-            userList.EmulateChangeSelect((AvatorParams[avatorIndex] as AvatorParam).IndexOfUserList);
+            // ボイスごとにウインドウがある製品にはボイス一覧がない
+            userList?.EmulateChangeSelect((AvatorParams[avatorIndex] as AvatorParam).IndexOfUserList);
         }
 
         /// <summary>
@@ -501,9 +526,9 @@ namespace ScDriver.AItalk3
             System.Threading.Thread.Sleep(10);
             ui.SaveButton.EmulateClick(new Async());
             // 保存ダイアログにファイル名を入れて保存
-            WindowControl dialog = uiTreeTop.WaitForNextModal();
+            WindowControl dialog = ui.MainWindow.WaitForNextModal();
             dialog.IdentifyFromZIndex(SaveDialogFileNameZIndex).SetWindowText(saveFilename);
-            dialog.IdentifyFromZIndex(SaveDialogOkZIndex).EmulateClick();
+            dialog.IdentifyFromZIndex(SaveDialogOkZIndex).SendMessage(BM_CLICK, IntPtr.Zero, IntPtr.Zero);
             // Reading the button runs on the product's UI thread, so this returns once the file
             // has been written.
             while (!ui.SaveButton.Enabled)

@@ -38,8 +38,8 @@ namespace ScDriver.SofTalk
         //メインウインドウのタイトル
         private const string MainWindowTitle = @"^SofTalk";
 
-        // The controls are found by their z-order index path from the main window, in the style
-        // BouyomiChan's driver uses. A change in the product's layout moves these paths.
+        // The controls are found by their z-order index path from the main window. A change in the
+        // product's layout moves these paths.
         private static readonly int[] VoiceTypeZIndex = { 0, 0, 2 };
         private static readonly int[] TalkTextBoxZIndex = { 0, 1, 0 };
         private static readonly int[] PlayButtonZIndex = { 0, 2, 0 };
@@ -451,7 +451,7 @@ namespace ScDriver.SofTalk
             // 保存ダイアログにファイル名を入れて保存
             WindowControl dialog = uiTreeTop.WaitForNextModal();
             dialog.IdentifyFromZIndex(SaveDialogFileNameZIndex).SetWindowText(saveFilename);
-            dialog.IdentifyFromZIndex(SaveDialogOkZIndex).EmulateClick();
+            dialog.IdentifyFromZIndex(SaveDialogOkZIndex).SendMessage(ScDriver.AItalk3.ScDeviceDriver.BM_CLICK, IntPtr.Zero, IntPtr.Zero);
             // Reading the button runs on the product's UI thread, so this returns once the file
             // has been written.
             while (!ui.SaveButton.Enabled)

@@ -7,13 +7,14 @@ namespace ScDriver.VOICEROID2
     using System.Threading.Tasks;
     using System.Diagnostics;
     using Codeer.Friendly;
+    using Codeer.Friendly.Dynamic;
     using Codeer.Friendly.Windows;
     using Codeer.Friendly.Windows.Grasp;
     using RM.Friendly.WPFStandardControls;
 
     /// <summary>
     /// ソフトウェアドライバ（WPFの画面を操作する）
-    /// ScBaseDriverを継承する。同じ画面構成の AITalk5 はこのクラスを継承して定数だけを渡す。
+    /// ScBaseDriverを継承する。同じ画面構成の AITalk5 と GynoidTalk はこのクラスを継承して定数だけを渡す。
     /// </summary>
     public class ScDeviceDriver : ScBaseDriver, IScBaseDriver
     {
@@ -39,8 +40,7 @@ namespace ScDriver.VOICEROID2
         private const string MainWindowTitle = @"^VOICEROID2";
 
         // The window is WPF: its controls are found by their index path in the logical tree of
-        // the main window, in the style of BouyomiChan's z-order paths. A change in the product's
-        // layout moves these paths.
+        // the main window. A change in the product's layout moves these paths.
         private static readonly int[] PresetTabPath = { 0, 0, 0 };
         private static readonly int[] PresetListPath = { 0, 0, 1 };
         private static readonly int[] TalkTextBoxPath = { 0, 1, 0 };
@@ -151,7 +151,7 @@ namespace ScDriver.VOICEROID2
                             var avatorParam = new AvatorParam();
                             avatorParam.AvatorIndex = avatorIndex++;
                             avatorParam.DisplayIndex = int.MaxValue;
-                            avatorParam.AvatorName = presetList.GetItemText(i);
+                            avatorParam.AvatorName = ItemText(presetList, i);
 
                             var def = names.FirstOrDefault(v => v.AvatorName == avatorParam.AvatorName);
                             if (def != null)
@@ -193,7 +193,7 @@ namespace ScDriver.VOICEROID2
                             for (int k = 0; k < emotionList.ItemCount; k++)
                             {
                                 ui.EmotionSliders[k] = new WPFSlider(uiTreeTop.IdentifyFromLogicalTreeIndex(EmotionListPath.Concat(new[] { k, EmotionSliderInRow }).ToArray()));
-                                ui.EmotionSliderIndexs[emotionList.GetItemText(k)] = k;
+                                ui.EmotionSliderIndexs[ItemText(emotionList, k)] = k;
                             }
                             ui.WithEmotionParams = ui.EmotionSliders.Count != 0;
                             avatorParam.AvatorUI = ui;
@@ -445,6 +445,14 @@ namespace ScDriver.VOICEROID2
             return emotions;
         }
 
+        /// <summary>
+        /// 一覧の項目の表示文字列（項目の Content を文字列にしたもの）
+        /// </summary>
+        private static string ItemText(WPFListBox list, int index)
+        {
+            return (string)list.GetItem(index).Dynamic().Content.ToString();
+        }
+
         private static EffectValueInfo SliderValue(WPFSlider slider)
         {
             return new EffectValueInfo((decimal)slider.Value, (decimal)slider.Minimum, (decimal)slider.Maximum, 0.01M);
@@ -551,7 +559,7 @@ namespace ScDriver.VOICEROID2
             // 保存ダイアログにファイル名を入れて保存
             WindowControl dialog = uiTreeTop.WaitForNextModal();
             dialog.IdentifyFromZIndex(SaveDialogFileNameZIndex).SetWindowText(saveFilename);
-            dialog.IdentifyFromZIndex(SaveDialogOkZIndex).EmulateClick();
+            dialog.IdentifyFromZIndex(SaveDialogOkZIndex).SendMessage(ScDriver.AItalk3.ScDeviceDriver.BM_CLICK, IntPtr.Zero, IntPtr.Zero);
             // Reading the button runs on the product's UI thread, so this returns once the file
             // has been written.
             while (!saveButton.IsEnabled)

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 namespace ScDriver.SAPI5
 {
 	/// <summary>
-	/// SAPI.SpVoice を dynamic で扱う。System.Speech は使わない（Mono には無く、読めない型があると
-	/// ScanDevice 全体が落ちる）。COM が無い環境では生成時に例外（Mono では NotImplementedException）
+	/// SAPI.SpVoice を dynamic で扱う。COM が無い環境では生成時に例外
 	/// </summary>
 	public class Sapi5Proxy
 	{

@@ -35,7 +35,7 @@ namespace ScDriver.SAPI5
             IsAlive = false;
             try
             {
-                // COM が使えない環境（Mono など）ではここで例外になり、利用不可のまま
+                // COM が使えない環境ではここで例外になり、利用不可のまま
                 SapiTalkProxy = new Sapi5Proxy();
 
                 var voices = SapiTalkProxy.AvailableVoices;

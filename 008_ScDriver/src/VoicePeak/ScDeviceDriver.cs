@@ -177,7 +177,7 @@ namespace ScDriver.VoicePeak
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
-            // 一時WAVに保存して再生する（Mono では再生が例外になるので握りつぶす）
+            // 一時WAVに保存して再生する（再生できる出力先が無ければ例外になるので握りつぶす）
             string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".wav");
             try
             {

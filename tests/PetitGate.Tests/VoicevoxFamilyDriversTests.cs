@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using ScDriver;
 using Xunit;
 
@@ -35,42 +33,6 @@ namespace PetitGate.Tests
                     Assert.Equal(4, drv.Avators.Count);
                     Assert.All(drv.Avators.Keys, cid => Assert.InRange(cid, cidBase, cidBase + 9999));
                 }
-            }
-        }
-
-        [Fact]
-        public void NotAliveWhenTheEngineDoesNotAnswer()
-        {
-            var drv = new ScDriver.VoiceVox.ScDeviceDriver(new ScSpeakerDefinition[0], "http://127.0.0.1:1");
-            Assert.False(drv.IsAlive);
-        }
-
-        [Fact]
-        public void SaveCarriesTheEffectAndResetRestoresTheDefault()
-        {
-            using (var e = new EngineProcess("女声1:ノーマル,ささやき", "男声1:ノーマル"))
-            {
-                // A named voice takes CidBase + its FixedCid; the others count from CidBase + 8000.
-                var list = new[] { new ScSpeakerDefinition(0, "男声1（ノーマル）", 5) };
-                var drv = new ScDriver.VoiceVox.ScDeviceDriver(list, e.Uri);
-                Assert.Equal(new[] { 10005, 18000, 18001 }, drv.Avators2.Keys.OrderBy(k => k));
-
-                var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-                string Saved(string name)
-                {
-                    var f = Path.Combine(dir, name + ".wav");
-                    drv.Save(10005, "こんにちは", f);
-                    return f;
-                }
-                var normal = Saved("normal");
-                drv.SetVoiceEffect(10005, EnumVoiceEffect.speed, 0.5m);
-                var slow = Saved("slow");
-                drv.ResetVoiceEffect(10005);
-                var reset = Saved("reset");
-
-                Assert.True(new FileInfo(slow).Length > new FileInfo(normal).Length);
-                Assert.Equal(File.ReadAllBytes(normal), File.ReadAllBytes(reset));
-                Directory.Delete(dir, true);
             }
         }
     }

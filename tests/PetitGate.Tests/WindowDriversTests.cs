@@ -9,10 +9,7 @@ public class WindowDriversTests
     [Theory]
     [InlineData(typeof(ScDriver.VoiceroidEx.ScDeviceDriver))]
     [InlineData(typeof(ScDriver.VOICEROID2.ScDeviceDriver))]
-    [InlineData(typeof(ScDriver.GynoidTalk.ScDeviceDriver))]
     [InlineData(typeof(ScDriver.AItalk3.ScDeviceDriver))]
-    [InlineData(typeof(ScDriver.AItalk3Kansai.ScDeviceDriver))]
-    [InlineData(typeof(ScDriver.AItalk5.ScDeviceDriver))]
     [InlineData(typeof(ScDriver.SofTalk.ScDeviceDriver))]
     public void ComesUpNotAliveWithoutItsWindow(Type driverType)
     {

@@ -17,10 +17,17 @@ namespace PetitKiller32
             foreach (Process p in rawp)
             {
                 // Modules[0] is the main executable, so only copies started from this helper's own
-                // folder match.
-                if (target == p.Modules[0].FileName)
+                // folder match. A copy whose modules can't be read (another user, elevated, other
+                // bitness) is passed over, so the rest are still checked.
+                try
                 {
-                    p.Kill();
+                    if (target == p.Modules[0].FileName)
+                    {
+                        p.Kill();
+                    }
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
                 }
             }
             return 0;

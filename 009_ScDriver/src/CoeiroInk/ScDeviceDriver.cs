@@ -198,7 +198,9 @@ namespace ScDriver.CoeiroInk
                 AvatorParams.Clear();
             }
             IsAlive = (AvatorParams.Count > 0);
-            if (IsAlive)
+            // When a caller's entry at offset 0 already holds CidBase, that voice stays there and
+            // no alias is added.
+            if (IsAlive && !AvatorParams.ContainsKey(CidBase))
             {
                 /*  CoeiroInkAIボイス追加   */
                 ScDriver.VvoxBase.AvatorParam avator = new ScDriver.VvoxBase.AvatorParam();
@@ -207,8 +209,6 @@ namespace ScDriver.CoeiroInk
                 // through either id changes both.
                 var baseIndex = AvatorParams.First().Value.FixedCid;
 
-                // This Add cannot collide, because fixed ids in the built-in table start at 40001
-                // and caller ids are offsets added to 40000.
                 avator.FixedCid = CidBase; /* 000番を付加 */
                 avator.DisplayIndex = 0;
                 avator.AvatorIndex = AvatorParams[baseIndex].AvatorIndex;
@@ -249,20 +249,17 @@ namespace ScDriver.CoeiroInk
         /// </summary>
         public override double Play(int cid, String talkText)
         {
-            // Playback through this driver is serialized by the one-slot semaphore. Release is not
-            // in a finally block, so an exception thrown before the try, such as from
-            // ConvertAvatorIndex or an unknown index, would leave the semaphore held.
-            Semaphore.Wait();
-            IsBusy = true;
+            // Playback through this driver is serialized by the one-slot semaphore. It is taken
+            // after the cid check, so an unknown cid throws without holding it, and the finally
+            // releases it on every other path.
             var sw = new Stopwatch();
             int index = ConvertAvatorIndex(cid);
-            // An id not present in AvatorParams maps to engine voice 0, but the
-            // AvatorParams[index] lookups below then throw KeyNotFoundException, and the catch
-            // swallows it.
             int id = AvatorSelect(index);
             AvatorSelect(index);
             ApplyEffectParameters(index);
             ApplyEmotionParameters(index);
+            Semaphore.Wait();
+            IsBusy = true;
             sw.Start();
             try
             {
@@ -276,28 +273,31 @@ namespace ScDriver.CoeiroInk
                     postPhonemeLength = Convert.ToDouble(AvatorParams[index].VoiceEffects[EnumVoiceEffect.postphoneme].value),
                 };
                 CoeiroInkTalkProxy.PlayDeviceName = PlayDeviceName;
-                // Any failure is only written to the debug output. The caller still receives the
-                // elapsed milliseconds as if the text had been spoken.
+                // A failure is written to the debug output and handed on to the caller.
                 CoeiroInkTalkProxy.Speak(id, param, talkText);
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                throw;
             }
-            sw.Stop();
-            IsBusy = false;
-            Semaphore.Release();
+            finally
+            {
+                sw.Stop();
+                IsBusy = false;
+                Semaphore.Release();
+            }
             return (sw.ElapsedMilliseconds);
         }
         public override double Play(int cid, String[] talkTexts)
         {
-            Semaphore.Wait();
-            IsBusy = true;
             var sw = new Stopwatch();
             int index = ConvertAvatorIndex(cid);
             int id = AvatorSelect(index);
             ApplyEffectParameters(index);
             ApplyEmotionParameters(index);
+            Semaphore.Wait();
+            IsBusy = true;
             sw.Start();
             try
             {
@@ -319,10 +319,14 @@ namespace ScDriver.CoeiroInk
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                throw;
             }
-            sw.Stop();
-            IsBusy = false;
-            Semaphore.Release();
+            finally
+            {
+                sw.Stop();
+                IsBusy = false;
+                Semaphore.Release();
+            }
             return (sw.ElapsedMilliseconds);
         }
 
@@ -338,12 +342,12 @@ namespace ScDriver.CoeiroInk
             // semaphore, which need not be the order in which they were called.
             Task.Run(() =>
             {
-                Semaphore.Wait();
-                IsBusy = true;
                 int index = ConvertAvatorIndex(cid);
                 int id = AvatorSelect(index);
                 ApplyEffectParameters(index);
                 ApplyEmotionParameters(index);
+                Semaphore.Wait();
+                IsBusy = true;
                 try
                 {
                     var param = new ScDriver.VvoxBase.VoiceVoxParams()
@@ -371,12 +375,12 @@ namespace ScDriver.CoeiroInk
         {
             Task.Run(() =>
             {
-                Semaphore.Wait();
-                IsBusy = true;
                 int index = ConvertAvatorIndex(cid);
                 int id = AvatorSelect(index);
                 ApplyEffectParameters(index);
                 ApplyEmotionParameters(index);
+                Semaphore.Wait();
+                IsBusy = true;
                 try
                 {
                     var param = new ScDriver.VvoxBase.VoiceVoxParams()
@@ -429,8 +433,9 @@ namespace ScDriver.CoeiroInk
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                throw;
             }
-            // Always returns 0, whether or not the save succeeded.
+            // Returns 0 once the file is written; a failure is handed on to the caller.
             return (0.0);
         }
         public override double Save(int cid, String[] talkTexts, String saveFilename)
@@ -457,6 +462,7 @@ namespace ScDriver.CoeiroInk
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                throw;
             }
             return (0.0);
         }

@@ -267,7 +267,9 @@ namespace ScDriver.CoeiroInkv2
             // //＊＊＊＊＊＊＊＊＊＊＊＊ エイリアスコードの嵩増し ＊＊＊＊＊＊＊＊＊＊＊＊
             // アバター固定の性別が無いので「0」で定義
 
-            if (IsAlive)
+            // When a caller's entry at offset 0 already holds CidBase, that voice stays there and
+            // no alias is added.
+            if (IsAlive && !AvatorParams.ContainsKey(CidBase))
             {
                 // エイリアスコードの追加 … アバターの利用状況に依存しないように擬似的なエイリアスを追加する
                 // ここでスレッド処理すると落ちるので同期処理
@@ -278,8 +280,7 @@ namespace ScDriver.CoeiroInkv2
                 var avator = AvatorParams.First().Value;
                 int firtstId = avator.FixedCid;
 
-                // The alias takes CidBase itself (90000), which no listed or overflow voice uses,
-                // so this Add cannot clash with an existing key.
+                // The alias takes CidBase itself (90000), which no overflow voice uses.
                 iso.FixedCid = CidBase;
                 iso.DisplayIndex = 0;
                 iso.AvatorIndex = AvatorParams[firtstId].AvatorIndex;
@@ -327,15 +328,9 @@ namespace ScDriver.CoeiroInkv2
         //*************************************************************************************************************************
         public override double Play(int cid, string talkText)
         {
-            // 排他処理
-            Semaphore.Wait();
-            // Only one synthesis runs at a time, so IsBusy is accurate only while the semaphore is
-            // held.
-            IsBusy = true;
-
             var sw = new Stopwatch();
             // The cid is mapped to a dictionary key, and AvatorSelect turns that key into the
-            // engine's own voice index; an unknown key gives index 0.
+            // engine's own voice index; an unknown cid throws here, before the semaphore is taken.
             int avatorIndex = ConvertAvatorIndex(cid);
             int avator = AvatorSelect(avatorIndex);
 
@@ -344,12 +339,16 @@ namespace ScDriver.CoeiroInkv2
             ApplyEffectParameters(avatorIndex);
             ApplyEmotionParameters(avatorIndex);
 
+            // 排他処理
+            Semaphore.Wait();
+            // Only one synthesis runs at a time, so IsBusy is accurate only while the semaphore is
+            // held.
+            IsBusy = true;
+
             sw.Start();
 
             try
             {
-                // The dictionary is read inside the try, so an unknown cid throws here and is
-                // swallowed, and nothing is spoken.
                 var parameters = new VvoxBase.Coeiroinkv2Params {
                     intonationScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.intonation].value),
                     pitchScale = Convert.ToDouble(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value),
@@ -366,19 +365,18 @@ namespace ScDriver.CoeiroInkv2
                 string s = (talkText);
                 CoeiroInkv2TalkProxy.Speak(avator, parameters, s);
             }
-            catch (Exception)
+            finally
             {
+                // The return value is the time Speak took in milliseconds, including the time to
+                // synthesize, not the length of the audio.
+                sw.Stop();
+                IsBusy = false;
+
+                // Release is reached on every path, failures included; otherwise every later Play
+                // call would wait forever.
+                Semaphore.Release();
+                // 排他処理 ここまで
             }
-
-            // The return value is the time Speak took in milliseconds, including the time to
-            // synthesize, not the length of the audio.
-            sw.Stop();
-            IsBusy = false;
-
-            // Release must stay outside the try/catch and be reached on every path, otherwise
-            // every later Play call waits forever.
-            Semaphore.Release();
-            // 排他処理 ここまで
 
             return sw.ElapsedMilliseconds;
         }
@@ -389,10 +387,6 @@ namespace ScDriver.CoeiroInkv2
         /// </summary>
         public override double Play(int cid, string[] talkTexts)
         {
-            // 排他処理
-            Semaphore.Wait();
-            IsBusy = true;
-
             var sw = new Stopwatch();
 
             int avatorIndex = ConvertAvatorIndex(cid);
@@ -400,6 +394,10 @@ namespace ScDriver.CoeiroInkv2
 
             ApplyEffectParameters(avatorIndex);
             ApplyEmotionParameters(avatorIndex);
+
+            // 排他処理
+            Semaphore.Wait();
+            IsBusy = true;
 
             sw.Start();
 
@@ -423,15 +421,14 @@ namespace ScDriver.CoeiroInkv2
                 // COEIROINKv2は、AvatorParams を引き数にする
                 CoeiroInkv2TalkProxy.Speak(avator, parameters, s);
             }
-            catch (Exception)
+            finally
             {
+                sw.Stop();
+                IsBusy = false;
+
+                Semaphore.Release();
+                // 排他処理 ここまで
             }
-
-            sw.Stop();
-            IsBusy = false;
-
-            Semaphore.Release();
-            // 排他処理 ここまで
 
             return sw.ElapsedMilliseconds;
         }
@@ -442,17 +439,17 @@ namespace ScDriver.CoeiroInkv2
             // background calls run one after another, in no guaranteed order.
             Task.Run(() =>
             {
-                // 排他処理
-                Semaphore.Wait();
-                IsBusy = true;
-
-                // The cid lookup runs before the try, so an exception here ends the task before
-                // the semaphore is released.
+                // The cid lookup runs before the semaphore is taken, so an exception here ends
+                // the task without holding it.
                 int avatorIndex = ConvertAvatorIndex(cid);
                 int avator = AvatorSelect(avatorIndex);
 
                 ApplyEffectParameters(avatorIndex);
                 ApplyEmotionParameters(avatorIndex);
+
+                // 排他処理
+                Semaphore.Wait();
+                IsBusy = true;
 
                 try
                 {
@@ -485,15 +482,15 @@ namespace ScDriver.CoeiroInkv2
         {
             Task.Run(() =>
             {
-                // 排他処理
-                Semaphore.Wait();
-                IsBusy = true;
-
                 int avatorIndex = ConvertAvatorIndex(cid);
                 int avator = AvatorSelect(avatorIndex);
 
                 ApplyEffectParameters(avatorIndex);
                 ApplyEmotionParameters(avatorIndex);
+
+                // 排他処理
+                Semaphore.Wait();
+                IsBusy = true;
 
                 try
                 {
@@ -527,7 +524,7 @@ namespace ScDriver.CoeiroInkv2
 
         /// <summary>
         /// Saving does not take the semaphore, so it can run at the same time as playback through
-        /// the same proxy. It always returns 0.0, whether or not the save worked.
+        /// the same proxy. It returns 0.0 once the file is written; a failure reaches the caller.
         /// </summary>
         public override double Save(int cid, string talkText, string saveFilename)
         {
@@ -553,13 +550,14 @@ namespace ScDriver.CoeiroInkv2
             }
             catch (Exception)
             {
+                throw;
             }
 
             return 0.0;
         }
 
         /// <summary>
-        /// Failures while saving are swallowed, so the caller gets 0.0 either way.
+        /// Failures while saving reach the caller, as in the single-text Save.
         /// </summary>
         public override double Save(int cid, string[] talkTexts, string saveFilename)
         {
@@ -588,6 +586,7 @@ namespace ScDriver.CoeiroInkv2
             }
             catch (Exception)
             {
+                throw;
             }
 
             return 0.0;

@@ -168,8 +168,8 @@ namespace ScDriver.VoiceVox
             IsAlive = (AvatorParams.Count > 0);
 
             // Adds an alias voice at CidBase that speaks as the first voice and shares its effect
-            // and emotion dictionaries by reference.
-            if (IsAlive)
+            // and emotion dictionaries by reference, unless a caller's entry at offset 0 holds it.
+            if (IsAlive && !AvatorParams.ContainsKey(ScCidBaseIndex))
             {
 
                 // アナウンスサーバーのアバター（アナウンス用）－これは個別配置のみ
@@ -266,12 +266,12 @@ namespace ScDriver.VoiceVox
                 VoiceVoxTalkProxy.PlayDeviceName = PlayDeviceName;
                 VoiceVoxTalkProxy.Speak(avatorselect, MakeParams(avatorIndex), talkText);
             }
-            catch (Exception) { }
-
-
-            sw.Stop();
-            IsBusy = false;
-            this.Semaphore.Release();
+            finally
+            {
+                sw.Stop();
+                IsBusy = false;
+                this.Semaphore.Release();
+            }
             return sw.ElapsedMilliseconds;
         }
 
@@ -338,13 +338,10 @@ namespace ScDriver.VoiceVox
             var avatorIndex = ConvertAvatorIndex(cid);
             var avatorselect = AvatorSelect(avatorIndex);
 
-            try
-            {
-                VoiceVoxTalkProxy.Save(avatorselect, MakeParams(avatorIndex), talkText, saveFilename);
-            }
-            catch (Exception) { }
+            VoiceVoxTalkProxy.Save(avatorselect, MakeParams(avatorIndex), talkText, saveFilename);
 
-            // Save does not take the semaphore and, as its siblings do, returns 0.
+            // Save does not take the semaphore and, as its siblings do, returns 0; a failure
+            // reaches the caller.
             return 0;
         }
 

@@ -236,7 +236,9 @@ namespace ScDriver.VoiceVoxNemo2nd
             // Adds an alias voice at ID CidBase (120000) that speaks as the first voice in
             // AvatorParams. It shares that voice's effect and emotion dictionaries by reference,
             // so an adjustment made to either one shows up in both.
-            if (IsAlive)
+            // When a caller's entry at offset 0 already holds CidBase, that voice stays there and
+            // no alias is added.
+            if (IsAlive && !AvatorParams.ContainsKey(CidBase))
             {
 
                 // アナウンスサーバーのアバター（アナウンス用）－これは個別配置のみ
@@ -290,21 +292,19 @@ namespace ScDriver.VoiceVoxNemo2nd
 		/// <param name="talkText">再生する内容</param>
 		/// <returns>応答時間（ミリ秒）</returns>
 		public override double Play(int cid, string talkText) {
-            // The semaphore lets only one speak operation run at a time across Play and PlayAsync.
-            // Save does not take it.
-            this.Semaphore.Wait();
-            IsBusy = true;
-
             Stopwatch sw = new Stopwatch();
-            // A CID with no voice makes AvatorSelect return engine index 0, but the lookups below
-            // then throw KeyNotFoundException. That exception is raised inside the try, so it is
-            // swallowed and nothing is spoken.
+            // A CID with no voice throws here, before the semaphore is taken.
             var avatorIndex = ConvertAvatorIndex(cid);
             var avatorselect = AvatorSelect(avatorIndex);
 
             AvatorSelect(avatorIndex);
             ApplyEffectParameters(avatorIndex);
             ApplyEmotionParameters(avatorIndex);
+
+            // The semaphore lets only one speak operation run at a time across Play and PlayAsync.
+            // Save does not take it.
+            this.Semaphore.Wait();
+            IsBusy = true;
             // Timing starts after voice selection, so the elapsed time covers only building the
             // request and the engine call.
             sw.Start();
@@ -329,14 +329,14 @@ namespace ScDriver.VoiceVoxNemo2nd
                 VoiceVoxNemoTalkProxy.Speak(avatorselect, param, talkText);
 
             }
-            catch (Exception) { }
-
-
-            sw.Stop();
-            IsBusy = false;
-            // Release has to run on every path. Any exception thrown above the try would skip it
-            // and block every later call.
-            this.Semaphore.Release();
+            finally
+            {
+                sw.Stop();
+                IsBusy = false;
+                // Release has to run on every path, failures included, or every later call would
+                // block.
+                this.Semaphore.Release();
+            }
             return sw.ElapsedMilliseconds;
 		}
 
@@ -349,14 +349,14 @@ namespace ScDriver.VoiceVoxNemo2nd
 		/// <returns>応答時間（ミリ秒）</returns>
 		public override double Play(int cid, string[] talkTexts) {
 
-            this.Semaphore.Wait();
-            IsBusy = true;
-
             Stopwatch sw = new Stopwatch();
 			var avatorIndex = ConvertAvatorIndex(cid);
             var avidx = AvatorSelect(avatorIndex);
             ApplyEffectParameters(avatorIndex);
             ApplyEmotionParameters(avatorIndex);
+
+            this.Semaphore.Wait();
+            IsBusy = true;
             sw.Start();
 
             try
@@ -380,12 +380,12 @@ namespace ScDriver.VoiceVoxNemo2nd
                 VoiceVoxNemoTalkProxy.Speak(avidx, param, buf);
 
             }
-            catch (Exception) { }
-
-
-            sw.Stop();
-            IsBusy = false;
-            this.Semaphore.Release();
+            finally
+            {
+                sw.Stop();
+                IsBusy = false;
+                this.Semaphore.Release();
+            }
             return sw.ElapsedMilliseconds;
 		}
 
@@ -400,14 +400,14 @@ namespace ScDriver.VoiceVoxNemo2nd
             // gets no signal that speech failed.
             Task.Run(() =>
             {
-                this.Semaphore.Wait();
-                IsBusy = true;
-
                 var avatorIndex = ConvertAvatorIndex(cid);
                 var avatorselect = AvatorSelect(avatorIndex);
 
                 ApplyEffectParameters(avatorIndex);
                 ApplyEmotionParameters(avatorIndex);
+
+                this.Semaphore.Wait();
+                IsBusy = true;
 
                 try
                 {
@@ -448,14 +448,14 @@ namespace ScDriver.VoiceVoxNemo2nd
             {
                 // Queued calls wait on the semaphore in their own tasks. The order in which they
                 // run is not guaranteed to match the order they were called in.
-                this.Semaphore.Wait();
-                IsBusy = true;
-
                 var avatorIndex = ConvertAvatorIndex(cid);
                 var avatorselect = AvatorSelect(avatorIndex);
 
                 ApplyEffectParameters(avatorIndex);
                 ApplyEmotionParameters(avatorIndex);
+
+                this.Semaphore.Wait();
+                IsBusy = true;
 
 
 
@@ -517,10 +517,9 @@ namespace ScDriver.VoiceVoxNemo2nd
                 VoiceVoxNemoTalkProxy.Save(avatorselect, prms, talkText, saveFilename);
 
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
-            // Always returns 0 rather than the elapsed time, and does not show whether the save
-            // succeeded.
+            // Returns 0 rather than the elapsed time; a failed save reaches the caller.
             return 0;
 		}
 
@@ -554,7 +553,7 @@ namespace ScDriver.VoiceVoxNemo2nd
                 VoiceVoxNemoTalkProxy.Save(avatorselect, prms, buf, saveFilename);
 
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             return 0;
 		}

@@ -16,13 +16,14 @@ namespace ScDriver.CeVio
 		{
 			try
 			{
-				// When the ProgID is not registered or creation fails, the field stays null and
-				// every member below throws on first use.
+				// When the ProgID is not registered or creation fails, the error is passed on to the
+				// caller.
 				CevioTalkerProd = Activator.CreateInstance(Type.GetTypeFromProgID("CeVIO.Talk.RemoteService.Talker"));
 			}
 			catch (Exception ex)
 			{
 				CevioTalkerProd = null;
+				throw;
 			}
 		}
 		/// <summary>
@@ -37,6 +38,7 @@ namespace ScDriver.CeVio
 			catch (Exception ex)
 			{
 				CevioTalkerProd = null;
+				throw;
 			}
 		}
 		public string[] AvailableCasts

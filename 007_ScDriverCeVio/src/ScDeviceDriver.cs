@@ -21,6 +21,7 @@ namespace ScDriver.CeVio
         private const int SplitLine = 50;
 
         private CevioProxy CevioTalkProxy;
+        private AppDomain ProxyDomain;
         public SemaphoreSlim Semaphore = new SemaphoreSlim(1, 1);
 
         private ScSpeakerDefinition[] CeVIO2Names = new ScSpeakerDefinition[]
@@ -82,10 +83,10 @@ namespace ScDriver.CeVio
                 try
                 {
                     // ドメインを作成する
-                    var domain = AppDomain.CreateDomain("SeikaCenterCevioPlugin");
+                    ProxyDomain = AppDomain.CreateDomain("SeikaCenterCevioPlugin");
                     // 新しいドメインにプロキシクラスのインスタンスを生成する
 
-                    CevioTalkProxy = (CevioProxy)domain.CreateInstanceAndUnwrap(
+                    CevioTalkProxy = (CevioProxy)ProxyDomain.CreateInstanceAndUnwrap(
                             Assembly.GetExecutingAssembly().FullName,
                             typeof(CevioProxy).FullName);
                     
@@ -216,6 +217,10 @@ namespace ScDriver.CeVio
             {
                 // マネージリソースの解放処理を記述
                 AvatorParams.Clear();
+                if (ProxyDomain != null)
+                {
+                    AppDomain.Unload(ProxyDomain);
+                }
             }
 
             Disposed = true;
@@ -243,6 +248,7 @@ namespace ScDriver.CeVio
             for (int i = 0; i < max; i++)
             {
                 foreach (var ps in Process.GetProcesses())
+                using (ps)
                 {
                     if (ps.MainWindowHandle != IntPtr.Zero)
                     {
@@ -304,37 +310,32 @@ namespace ScDriver.CeVio
 
             Stopwatch sw = new Stopwatch();
 
-            // cid未登録で呼び出され時はCidBaseAliasで再生する
-            int index = ConvertAvatorIndex(cid);
-
-            // These three calls are outside the try, so an exception here skips Release and leaves
-            // the semaphore held.
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
-            ApplyEmotionParameters(index);
-
-            sw.Start();
-
             try
             {
+                // cid未登録で呼び出され時はCidBaseAliasで再生する
+                int index = ConvertAvatorIndex(cid);
+
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+                ApplyEmotionParameters(index);
+
+                sw.Start();
+
                 // Text is cut to at most ScDriverTextMaxLength characters. With the limit of 100,
                 // a 250-character text speaks only its first 100 characters.
                 int minlength = (talkText.Length > ScDriverTextMaxLength) ? ScDriverTextMaxLength : talkText.Length;
 
-                // Speak failures are swallowed, so the elapsed time is still returned.
                 CevioTalkProxy.Speak(talkText.Substring(0, minlength));
 
             }
-            catch (Exception)
+            finally
             {
+                sw.Stop();
 
+                IsBusy = false;
+
+                Semaphore.Release();
             }
-
-            sw.Stop();
-
-            IsBusy = false;
-
-            Semaphore.Release();
 
             // The returned time covers only speaking, not cast selection or parameter setup.
             return sw.ElapsedMilliseconds;
@@ -349,17 +350,17 @@ namespace ScDriver.CeVio
 
             Stopwatch sw = new Stopwatch();
 
-            // cid未登録で呼び出され時はCidBaseAliasで再生する
-            int index = ConvertAvatorIndex(cid);
-
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
-            ApplyEmotionParameters(index);
-
-            sw.Start();
-
             try
             {
+                // cid未登録で呼び出され時はCidBaseAliasで再生する
+                int index = ConvertAvatorIndex(cid);
+
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+                ApplyEmotionParameters(index);
+
+                sw.Start();
+
                 // Each element is cut to the length limit on its own, so the total spoken can
                 // exceed the limit. Any exception stops the remaining texts.
                 foreach (string talkText in talkTexts)
@@ -369,15 +370,13 @@ namespace ScDriver.CeVio
                     CevioTalkProxy.Speak(talkText.Substring(0, minlength));
                 }
             }
-            catch (Exception)
+            finally
             {
+                sw.Stop();
 
+                IsBusy = false;
+                Semaphore.Release();
             }
-
-            sw.Stop();
-
-            IsBusy = false;
-            Semaphore.Release();
 
             return sw.ElapsedMilliseconds;
         }
@@ -392,15 +391,15 @@ namespace ScDriver.CeVio
 
                 IsBusy = true;
 
-                // cid未登録で呼び出され時はCidBaseAliasで再生する
-                int index = ConvertAvatorIndex(cid);
-
-                AvatorSelect(index);
-                ApplyEffectParameters(index);
-                ApplyEmotionParameters(index);
-
                 try
                 {
+                    // cid未登録で呼び出され時はCidBaseAliasで再生する
+                    int index = ConvertAvatorIndex(cid);
+
+                    AvatorSelect(index);
+                    ApplyEffectParameters(index);
+                    ApplyEmotionParameters(index);
+
                     int minlength = (talkText.Length > ScDriverTextMaxLength) ? ScDriverTextMaxLength : talkText.Length;
 
                     CevioTalkProxy.Speak(talkText.Substring(0, minlength));
@@ -410,9 +409,11 @@ namespace ScDriver.CeVio
                 {
 
                 }
-
-                IsBusy = false;
-                Semaphore.Release();
+                finally
+                {
+                    IsBusy = false;
+                    Semaphore.Release();
+                }
 
                 return;
             });
@@ -425,15 +426,15 @@ namespace ScDriver.CeVio
                                 
                 IsBusy = true;
 
-                // cid未登録で呼び出され時はCidBaseAliasで再生する
-                int index = ConvertAvatorIndex(cid);
-
-                AvatorSelect(index);
-                ApplyEffectParameters(index);
-                ApplyEmotionParameters(index);
-
                 try
                 {
+                    // cid未登録で呼び出され時はCidBaseAliasで再生する
+                    int index = ConvertAvatorIndex(cid);
+
+                    AvatorSelect(index);
+                    ApplyEffectParameters(index);
+                    ApplyEmotionParameters(index);
+
                     foreach (string talkText in talkTexts)
                     {
                         int minlength = (talkText.Length > ScDriverTextMaxLength) ? ScDriverTextMaxLength : talkText.Length;
@@ -445,9 +446,11 @@ namespace ScDriver.CeVio
                 {
 
                 }
-
-                IsBusy = false;
-                Semaphore.Release();
+                finally
+                {
+                    IsBusy = false;
+                    Semaphore.Release();
+                }
 
                 return;
             });
@@ -455,27 +458,32 @@ namespace ScDriver.CeVio
 
 
         /// <summary>
-        /// Save does not take the semaphore, so it can change the cast and parameters while a Play
-        /// is speaking.
+        /// Save takes the same semaphore as Play, so it cannot change the cast and parameters
+        /// while a Play is speaking.
         /// </summary>
         public override double Save(int cid, string talkText, string saveFilename)
         {
-            // cid未登録で呼び出され時はCidBaseAliasで再生する
-            int index = ConvertAvatorIndex(cid);
+            Semaphore.Wait();
 
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
-            ApplyEmotionParameters(index);
+            IsBusy = true;
 
             try
             {
+                // cid未登録で呼び出され時はCidBaseAliasで再生する
+                int index = ConvertAvatorIndex(cid);
+
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+                ApplyEmotionParameters(index);
+
                 int minlength = (talkText.Length > ScDriverTextMaxLength) ? ScDriverTextMaxLength : talkText.Length;
 
                 CevioTalkProxy.Save(talkText.Substring(0, minlength), saveFilename);
             }
-            catch (Exception)
+            finally
             {
-
+                IsBusy = false;
+                Semaphore.Release();
             }
 
             // This always returns 0, because no timing is measured for saving.
@@ -485,15 +493,19 @@ namespace ScDriver.CeVio
 
         public override double Save(int cid, string[] talkTexts, string saveFilename)
         {
-            // cid未登録で呼び出され時はCidBaseAliasで再生する
-            int index = ConvertAvatorIndex(cid);
+            Semaphore.Wait();
 
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
-            ApplyEmotionParameters(index);
+            IsBusy = true;
 
             try
             {
+                // cid未登録で呼び出され時はCidBaseAliasで再生する
+                int index = ConvertAvatorIndex(cid);
+
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+                ApplyEmotionParameters(index);
+
                 // The parts are joined with no separator before cutting, so only the first 100
                 // characters of the combined text are saved.
                 string s = string.Join("", talkTexts);
@@ -501,9 +513,10 @@ namespace ScDriver.CeVio
 
                 CevioTalkProxy.Save(s.Substring(0, minlength), saveFilename);
             }
-            catch (Exception)
+            finally
             {
-
+                IsBusy = false;
+                Semaphore.Release();
             }
 
             return 0;

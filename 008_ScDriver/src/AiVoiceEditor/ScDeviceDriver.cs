@@ -28,6 +28,7 @@ namespace ScDriver.AiVoiceEditor
         private const int SplitLine = 8000;
 
         private AiVoiceEditorProxy AiVoiceProxy;
+        private AppDomain ProxyDomain;
 
         //メインスレッド外での処理の後先が入れ替わらないようにする
         public SemaphoreSlim Semaphore = new SemaphoreSlim(1, 1);
@@ -113,8 +114,8 @@ namespace ScDriver.AiVoiceEditor
                     // The proxy is created in a separate AppDomain and used through marshalling,
                     // so every property read or write below is a cross-domain call into the editor
                     // API.
-                    AppDomain proc = AppDomain.CreateDomain("SeikaCenterAiVoiceEditorPlugin");
-                    this.AiVoiceProxy = (AiVoiceEditorProxy)proc.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(AiVoiceEditorProxy).FullName);
+                    this.ProxyDomain = AppDomain.CreateDomain("SeikaCenterAiVoiceEditorPlugin");
+                    this.AiVoiceProxy = (AiVoiceEditorProxy)this.ProxyDomain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(AiVoiceEditorProxy).FullName);
 
                     var avators = this.AiVoiceProxy.AvailableCasts;
                     // Voice names are collected as dictionary keys to give a quick membership
@@ -359,6 +360,7 @@ namespace ScDriver.AiVoiceEditor
             for (int i = 0; i < tryCount; i++)
             {
                 foreach (System.Diagnostics.Process process in System.Diagnostics.Process.GetProcesses())
+                using (process)
                 {
                     //メインウィンドウの無いプロセスは無視（フィルタ）
                     if (process.MainWindowHandle != IntPtr.Zero)
@@ -393,6 +395,7 @@ namespace ScDriver.AiVoiceEditor
             if (disposing)
             {
                 this.AvatorParams.Clear();
+                if (this.ProxyDomain != null) { AppDomain.Unload(this.ProxyDomain); }
             }
             Disposed = true;
         }
@@ -418,32 +421,29 @@ namespace ScDriver.AiVoiceEditor
             IsBusy = true;
 
             Stopwatch sw = new Stopwatch();
-            // Selection, effects and emotions are pushed to the editor on every call, because the
-            // editor keeps a single global cast and settings that another call may have changed.
-            int avatorInd = ConvertAvatorIndex(cid);
-
-            AvatorSelect(avatorInd);
-            ApplyEffectParameters(avatorInd);
-            ApplyEmotionParameters(avatorInd);
-
-            // Timing starts after the settings are applied, so the result covers only Speak.
-            sw.Start();
 
             try
             {
-                // Errors from speaking are swallowed, and the elapsed time is still returned.
+                // Selection, effects and emotions are pushed to the editor on every call, because the
+                // editor keeps a single global cast and settings that another call may have changed.
+                int avatorInd = ConvertAvatorIndex(cid);
+
+                AvatorSelect(avatorInd);
+                ApplyEffectParameters(avatorInd);
+                ApplyEmotionParameters(avatorInd);
+
+                // Timing starts after the settings are applied, so the result covers only Speak.
+                sw.Start();
+
                 this.AiVoiceProxy.Speak(talkText);
             }
-            catch (Exception)
+            finally
             {
+                sw.Stop();
+
+                IsBusy = false;
+                Semaphore.Release(); //排他ブロック解除
             }
-
-            sw.Stop();
-
-            IsBusy = false;
-            // An exception thrown before this point, e.g. from ConvertAvatorIndex or an unknown
-            // key, skips the release and leaves later Play and PlayAsync calls waiting.
-            Semaphore.Release(); //排他ブロック解除
 
             return sw.ElapsedMilliseconds;
         }
@@ -477,22 +477,25 @@ namespace ScDriver.AiVoiceEditor
             //メインスレッド外での処理の後先が入れ替わらないようにする
             Semaphore.Wait();
                 IsBusy = true;
-                int avatorInd = ConvertAvatorIndex(cid);
-
-                AvatorSelect(avatorInd);
-                ApplyEffectParameters(avatorInd);
-                ApplyEmotionParameters(avatorInd);
 
                 try
                 {
+                    int avatorInd = ConvertAvatorIndex(cid);
+
+                    AvatorSelect(avatorInd);
+                    ApplyEffectParameters(avatorInd);
+                    ApplyEmotionParameters(avatorInd);
+
                     this.AiVoiceProxy.Speak(talkText);
                 }
                 catch (Exception)
                 {
                 }
-
-                IsBusy = false;
-                Semaphore.Release(); //排他ブロック解除
+                finally
+                {
+                    IsBusy = false;
+                    Semaphore.Release(); //排他ブロック解除
+                }
             });
         }
 
@@ -517,23 +520,28 @@ namespace ScDriver.AiVoiceEditor
         /// <returns>常に0</returns>
         public override double Save(int cid, string talkText, string saveFilename)
         {
-            // Save does not take the semaphore, so it can change the cast or settings while a
-            // background PlayAsync is speaking.
-            int avatorInd = ConvertAvatorIndex(cid);
-
-            AvatorSelect(avatorInd);
-            ApplyEffectParameters(avatorInd);
-            ApplyEmotionParameters(avatorInd);
+            // Save takes the same semaphore as Play, so it cannot change the cast or settings while
+            // a background PlayAsync is speaking.
+            Semaphore.Wait();
+            IsBusy = true;
 
             try
             {
+                int avatorInd = ConvertAvatorIndex(cid);
+
+                AvatorSelect(avatorInd);
+                ApplyEffectParameters(avatorInd);
+                ApplyEmotionParameters(avatorInd);
+
                 this.AiVoiceProxy.Save(talkText, saveFilename);
             }
-            catch (Exception)
+            finally
             {
+                IsBusy = false;
+                Semaphore.Release(); //排他ブロック解除
             }
 
-            // The result is always zero, including when saving fails.
+            // The result is always zero; a failed save throws to the caller.
             return 0.0d;
         }
 

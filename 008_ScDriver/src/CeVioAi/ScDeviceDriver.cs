@@ -22,6 +22,7 @@ namespace ScDriver.CeVioAi
         private const string TalkerProgID = "CeVIO.Talk.RemoteService2.Talker2V40";
 
         private CevioProxy CevioTalkProxy;
+        private AppDomain ProxyDomain;
         public SemaphoreSlim Semaphore = new SemaphoreSlim(1, 1);
 
         // 組み込みのキャスト表は持たない（呼出し側の一覧だけ）
@@ -60,8 +61,8 @@ namespace ScDriver.CeVioAi
                 try
                 {
                     // ドメインを作成し、CeVIO AI の Talker を扱うプロキシをそこに生成する
-                    var domain = AppDomain.CreateDomain("SeikaCenterCevioAIPlugin");
-                    CevioTalkProxy = (CevioProxy)domain.CreateInstanceAndUnwrap(
+                    ProxyDomain = AppDomain.CreateDomain("SeikaCenterCevioAIPlugin");
+                    CevioTalkProxy = (CevioProxy)ProxyDomain.CreateInstanceAndUnwrap(
                             typeof(CevioProxy).Assembly.FullName,
                             typeof(CevioProxy).FullName,
                             false, BindingFlags.Default, null, new object[] { TalkerProgID }, null, null);
@@ -165,6 +166,10 @@ namespace ScDriver.CeVioAi
             {
                 // マネージリソースの解放処理を記述
                 AvatorParams.Clear();
+                if (ProxyDomain != null)
+                {
+                    AppDomain.Unload(ProxyDomain);
+                }
             }
 
             Disposed = true;
@@ -218,14 +223,14 @@ namespace ScDriver.CeVioAi
 
             Stopwatch sw = new Stopwatch();
 
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
-            ApplyEmotionParameters(index);
-
-            sw.Start();
-
             try
             {
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+                ApplyEmotionParameters(index);
+
+                sw.Start();
+
                 foreach (string talkText in talkTexts)
                 {
                     int minlength = (talkText.Length > ScDriverTextMaxLength) ? ScDriverTextMaxLength : talkText.Length;
@@ -233,15 +238,13 @@ namespace ScDriver.CeVioAi
                     CevioTalkProxy.Speak(talkText.Substring(0, minlength));
                 }
             }
-            catch (Exception)
+            finally
             {
+                sw.Stop();
 
+                IsBusy = false;
+                Semaphore.Release();
             }
-
-            sw.Stop();
-
-            IsBusy = false;
-            Semaphore.Release();
 
             return sw.ElapsedMilliseconds;
         }
@@ -265,20 +268,25 @@ namespace ScDriver.CeVioAi
         {
             int index = ConvertAvatorIndex(cid);
 
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
-            ApplyEmotionParameters(index);
+            Semaphore.Wait();
+
+            IsBusy = true;
 
             try
             {
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+                ApplyEmotionParameters(index);
+
                 string s = string.Join("", talkTexts);
                 int minlength = (s.Length > ScDriverTextMaxLength) ? ScDriverTextMaxLength : s.Length;
 
                 CevioTalkProxy.Save(s.Substring(0, minlength), saveFilename);
             }
-            catch (Exception)
+            finally
             {
-
+                IsBusy = false;
+                Semaphore.Release();
             }
 
             return 0;

@@ -134,27 +134,25 @@ namespace ScDriver.SAPI5
 
             Stopwatch sw = new Stopwatch();
 
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
-
-            sw.Start();
-
             try
             {
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+
+                sw.Start();
+
                 foreach (string talkText in talkTexts)
                 {
                     SapiTalkProxy.Speak(talkText);
                 }
             }
-            catch (Exception)
+            finally
             {
+                sw.Stop();
 
+                IsBusy = false;
+                Semaphore.Release();
             }
-
-            sw.Stop();
-
-            IsBusy = false;
-            Semaphore.Release();
 
             return sw.ElapsedMilliseconds;
         }
@@ -180,20 +178,21 @@ namespace ScDriver.SAPI5
 
             Semaphore.Wait();
 
-            AvatorSelect(index);
-            ApplyEffectParameters(index);
+            IsBusy = true;
 
             try
             {
+                AvatorSelect(index);
+                ApplyEffectParameters(index);
+
                 // 出力先を一時的にファイルへ切り替えるので、再生とは同時に行わない
                 SapiTalkProxy.Save(string.Join("", talkTexts), saveFilename);
             }
-            catch (Exception)
+            finally
             {
-
+                IsBusy = false;
+                Semaphore.Release();
             }
-
-            Semaphore.Release();
 
             return 0;
         }

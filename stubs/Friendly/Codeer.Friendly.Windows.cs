@@ -4,11 +4,14 @@ using System.Diagnostics;
 
 namespace Codeer.Friendly.Windows
 {
-    public class WindowsAppFriend
+    public class WindowsAppFriend : System.IDisposable
     {
         public WindowsAppFriend(Process process)
         {
             throw Unavailable.Remote("WindowsAppFriend(" + process.ProcessName + ")");
         }
+
+        // Nothing is ever attached here, so there is nothing to release.
+        public void Dispose() { }
     }
 }

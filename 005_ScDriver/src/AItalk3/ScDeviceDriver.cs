@@ -235,6 +235,7 @@ namespace ScDriver.AItalk3
             if (disposing)
             {
                 AvatorParams.Clear();
+                _app?.Dispose();
             }
             Disposed = true;
         }
@@ -312,13 +313,12 @@ namespace ScDriver.AItalk3
                 sw.Start();
                 TalkAndWait(avatorIndex, talkText);
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                sw.Stop();
+                IsBusy = false;
+                Semaphore.Release();
             }
-            sw.Stop();
-            IsBusy = false;
-            Semaphore.Release();
             return sw.ElapsedMilliseconds;
         }
 
@@ -388,12 +388,11 @@ namespace ScDriver.AItalk3
                 ApplyEmotionParameters(avatorIndex);
                 SaveAndWait(avatorIndex, talkText, saveFilename);
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                IsBusy = false;
+                Semaphore.Release();
             }
-            IsBusy = false;
-            Semaphore.Release();
             return 0;
         }
 
@@ -504,9 +503,10 @@ namespace ScDriver.AItalk3
             ui.TalkTextBox.SetWindowText(talkText);
             System.Threading.Thread.Sleep(10);
             ui.PlayButton.EmulateClick(new Async());
-            // The save button is disabled while the product speaks: wait for it to go off, then
-            // for it to come back.
-            while (ui.SaveButton.Enabled)
+            // The save button is disabled while the product speaks: wait (at most about 5 s, since
+            // empty or very short text may never be seen speaking) for it to go off, then for it
+            // to come back.
+            for (int wait = 0; wait < 500 && ui.SaveButton.Enabled; wait++)
             {
                 System.Threading.Thread.Sleep(10);
             }

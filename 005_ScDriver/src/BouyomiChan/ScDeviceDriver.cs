@@ -185,9 +185,9 @@ namespace ScDriver.BouyomiChan
             }
             if (disposing)
             {
-                // Only the voice table is cleared. The attached application handle is left as it
-                // is.
+                // The voice table is cleared and the attached application handle released.
                 AvatorParams.Clear();
+                _app?.Dispose();
                 GC.SuppressFinalize(this);  // C#コンパイラの警告を回避するためのダミー
             }
             Disposed = true;
@@ -256,30 +256,30 @@ namespace ScDriver.BouyomiChan
         public override double Play(int cid, string talkText)
         {
             // Wait is taken before any UI is touched, because selecting a voice and moving sliders
-            // from two callers at once would mix up their settings. Release only happens after the
-            // talk has finished.
+            // from two callers at once would mix up their settings. Release happens in the finally,
+            // after the talk has finished or a step has failed.
             Semaphore.Wait();
             IsBusy = true;
             System.Diagnostics.Stopwatch sw = new();
-            int avatorIndex = ConvertAvatorIndex(cid);
-            int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-            int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
-            int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
-            var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
-            var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
-            var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
-            // The voice has to be selected and the sliders set before the text is entered and play
-            // is pressed. All voices share one text box and one set of sliders, so each call
-            // reapplies its own values.
-            AvatorSelect(avatorIndex);
-            ApplyEffectParameters(avatorIndex);
-            ApplyEmotionParameters(avatorIndex);
-            // Timing starts after setup, so the returned value counts waiting for earlier talk
-            // plus playback, not voice selection. For example, 300 ms of waiting plus 2000 ms of
-            // speech returns about 2300.
-            sw.Start();
             try
             {
+                int avatorIndex = ConvertAvatorIndex(cid);
+                int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
+                int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
+                int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
+                var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
+                var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
+                var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
+                // The voice has to be selected and the sliders set before the text is entered and play
+                // is pressed. All voices share one text box and one set of sliders, so each call
+                // reapplies its own values.
+                AvatorSelect(avatorIndex);
+                ApplyEffectParameters(avatorIndex);
+                ApplyEmotionParameters(avatorIndex);
+                // Timing starts after setup, so the returned value counts waiting for earlier talk
+                // plus playback, not voice selection. For example, 300 ms of waiting plus 2000 ms of
+                // speech returns about 2300.
+                sw.Start();
                 // トークプロセス待機
                 while (cancelButton.Enabled)
                 {
@@ -296,8 +296,9 @@ namespace ScDriver.BouyomiChan
                 playButton.EmulateClick(new Async());
                 // The cancel button becomes enabled only once playback has actually started.
                 // Waiting for that first keeps the next loop from returning straight away, before
-                // the click has taken effect.
-                while (!cancelButton.Enabled)
+                // the click has taken effect. The wait stops after about 5 s, since empty or very
+                // short text may never be seen enabled; the next loop then finds playback over.
+                for (int wait = 0; wait < 500 && !cancelButton.Enabled; wait++)
                 {
                     System.Threading.Thread.Sleep(10);
                 }
@@ -308,13 +309,12 @@ namespace ScDriver.BouyomiChan
                     System.Threading.Thread.Sleep(10);
                 }
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                sw.Stop();
+                IsBusy = false;
+                Semaphore.Release();
             }
-            sw.Stop();
-            IsBusy = false;
-            Semaphore.Release();
             // The value is milliseconds as a whole number, returned as double to fit the base
             // signature.
             return sw.ElapsedMilliseconds;
@@ -348,18 +348,18 @@ namespace ScDriver.BouyomiChan
             {
                 Semaphore.Wait();
                 IsBusy = true;
-                int avatorIndex = ConvertAvatorIndex(cid);
-                int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-                int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
-                int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
-                var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
-                var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
-                var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
-                AvatorSelect(avatorIndex);
-                ApplyEffectParameters(avatorIndex);
-                ApplyEmotionParameters(avatorIndex);
                 try
                 {
+                    int avatorIndex = ConvertAvatorIndex(cid);
+                    int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
+                    int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
+                    int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
+                    var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
+                    var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
+                    var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
+                    AvatorSelect(avatorIndex);
+                    ApplyEffectParameters(avatorIndex);
+                    ApplyEmotionParameters(avatorIndex);
                     // トークプロセス待機
                     while (cancelButton.Enabled)
                     {
@@ -368,7 +368,7 @@ namespace ScDriver.BouyomiChan
                     talkTextBox.EmulateChangeText(talkText);
                     System.Threading.Thread.Sleep(10);
                     playButton.EmulateClick(new Async());
-                    while (!cancelButton.Enabled)
+                    for (int wait = 0; wait < 500 && !cancelButton.Enabled; wait++)
                     {
                         System.Threading.Thread.Sleep(10);
                     }
@@ -381,8 +381,11 @@ namespace ScDriver.BouyomiChan
                 {
                     // スルー
                 }
-                IsBusy = false;
-                Semaphore.Release();
+                finally
+                {
+                    IsBusy = false;
+                    Semaphore.Release();
+                }
                 return;
             });
         }
@@ -409,18 +412,20 @@ namespace ScDriver.BouyomiChan
         /// <returns>PlayTime値（ExcelBRFマクロへの戻り値用、単位：ミリ秒）</returns>
         public override double Save(int cid, string talkText, string saveFilename)
         {
-            int avatorIndex = ConvertAvatorIndex(cid);
-            int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-            int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
-            int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
-            var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
-            var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
-            var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
-            AvatorSelect(avatorIndex);
-            ApplyEffectParameters(avatorIndex);
-            ApplyEmotionParameters(avatorIndex);
+            Semaphore.Wait();
+            IsBusy = true;
             try
             {
+                int avatorIndex = ConvertAvatorIndex(cid);
+                int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
+                int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
+                int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
+                var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
+                var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
+                var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
+                AvatorSelect(avatorIndex);
+                ApplyEffectParameters(avatorIndex);
+                ApplyEmotionParameters(avatorIndex);
                 // トークプロセス待機
                 while (cancelButton.Enabled)
                 {
@@ -429,7 +434,7 @@ namespace ScDriver.BouyomiChan
                 talkTextBox.EmulateChangeText(talkText);
                 System.Threading.Thread.Sleep(10);
                 playButton.EmulateClick(new Async());
-                while (!cancelButton.Enabled)
+                for (int wait = 0; wait < 500 && !cancelButton.Enabled; wait++)
                 {
                     System.Threading.Thread.Sleep(10);
                 }
@@ -438,9 +443,10 @@ namespace ScDriver.BouyomiChan
                     System.Threading.Thread.Sleep(10);
                 }
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                IsBusy = false;
+                Semaphore.Release();
             }
             return 0;
         }

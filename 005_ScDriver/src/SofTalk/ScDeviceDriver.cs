@@ -204,6 +204,7 @@ namespace ScDriver.SofTalk
             if (disposing)
             {
                 AvatorParams.Clear();
+                _app?.Dispose();
             }
             Disposed = true;
         }
@@ -237,13 +238,12 @@ namespace ScDriver.SofTalk
                 sw.Start();
                 TalkAndWait(avatorIndex, talkText);
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                sw.Stop();
+                IsBusy = false;
+                Semaphore.Release();
             }
-            sw.Stop();
-            IsBusy = false;
-            Semaphore.Release();
             return sw.ElapsedMilliseconds;
         }
 
@@ -313,12 +313,11 @@ namespace ScDriver.SofTalk
                 ApplyEmotionParameters(avatorIndex);
                 SaveAndWait(avatorIndex, talkText, saveFilename);
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                IsBusy = false;
+                Semaphore.Release();
             }
-            IsBusy = false;
-            Semaphore.Release();
             return 0;
         }
 
@@ -428,8 +427,9 @@ namespace ScDriver.SofTalk
             ui.TalkTextBox.EmulateChangeText(talkText);
             System.Threading.Thread.Sleep(10);
             ui.PlayButton.EmulateClick(new Async());
-            // Wait for the stop button to come on (speaking has started), then to go off.
-            while (!ui.StopButton.Enabled)
+            // Wait for the stop button to come on (speaking has started; at most about 5 s, since
+            // empty or very short text may never be seen speaking), then to go off.
+            for (int wait = 0; wait < 500 && !ui.StopButton.Enabled; wait++)
             {
                 System.Threading.Thread.Sleep(10);
             }

@@ -248,6 +248,7 @@ namespace ScDriver.VOICEROID2
             if (disposing)
             {
                 AvatorParams.Clear();
+                _app?.Dispose();
             }
             Disposed = true;
         }
@@ -281,13 +282,12 @@ namespace ScDriver.VOICEROID2
                 sw.Start();
                 TalkAndWait(talkText);
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                sw.Stop();
+                IsBusy = false;
+                Semaphore.Release();
             }
-            sw.Stop();
-            IsBusy = false;
-            Semaphore.Release();
             return sw.ElapsedMilliseconds;
         }
 
@@ -357,12 +357,11 @@ namespace ScDriver.VOICEROID2
                 ApplyEmotionParameters(avatorIndex);
                 SaveAndWait(talkText, saveFilename);
             }
-            catch (Exception)
+            finally
             {
-                // スルー
+                IsBusy = false;
+                Semaphore.Release();
             }
-            IsBusy = false;
-            Semaphore.Release();
             return 0;
         }
 
@@ -537,8 +536,9 @@ namespace ScDriver.VOICEROID2
             talkTextBox.EmulateChangeText(talkText);
             System.Threading.Thread.Sleep(10);
             playButton.EmulateClick(new Async());
-            // Wait for the stop button to come on (speaking has started), then to go off.
-            while (!stopButton.IsEnabled)
+            // Wait for the stop button to come on (speaking has started; at most about 5 s, since
+            // empty or very short text may never be seen speaking), then to go off.
+            for (int wait = 0; wait < 500 && !stopButton.IsEnabled; wait++)
             {
                 System.Threading.Thread.Sleep(10);
             }

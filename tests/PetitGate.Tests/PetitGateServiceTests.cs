@@ -51,6 +51,7 @@ namespace PetitGate.Tests
                 {
                     { "VoiceVox", new[] { new ScProdAvator2Driver { AvatorName = "女声1（ノーマル）", Index = 7 } } },
                     { "Voicepeak", new[] { new ScProdAvator2Driver { AvatorName = "話者B", Index = 5 } } },
+                    { "CoeiroInkv2", new[] { new ScProdAvator2Driver { AvatorName = "女声1（ノーマル）", Index = 0 } } },
                 });
             }
             catch
@@ -104,18 +105,19 @@ namespace PetitGate.Tests
         [Fact]
         public void ScanDeviceListsTheSelectedDriversVoicesUnderTheirCids()
         {
-            // VoiceVox: 指定の 7 と 18000 から、CoeiroInkV2: 98000 から、VOICEPEAK: 指定の 5 と 6。
-            // 別名（各 CidBase）は一覧に出ず、CeVIO（3xxx）は製品が無く生きていない
+            // VoiceVox: 指定の 7 と 18000 から、CoeiroInkV2: 指定の 0（CidBase そのもの）と 98000 から、
+            // VOICEPEAK: 指定の 5 と 6。別名（各 CidBase）は一覧に出ず、CeVIO（3xxx）は製品が無く生きていない
             Assert.Equal(new Dictionary<int, string>
             {
                 [10007] = "女声1（ノーマル）",
                 [18000] = "女声1（ささやき）",
-                [98000] = "女声1（ノーマル）",
-                [98001] = "女声1（ささやき）",
+                [90000] = "女声1（ノーマル）",
+                [98000] = "女声1（ささやき）",
                 [9005] = "話者B",
                 [9006] = "話者A",
             }, Client.AvatorListString());
             Assert.True(Client.AvatorListEntity()[10000].IsAlias);
+            Assert.False(Client.AvatorListEntity()[90000].IsAlias);
         }
 
         [Fact]

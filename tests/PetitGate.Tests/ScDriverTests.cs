@@ -93,6 +93,10 @@ namespace PetitGate.Tests
                 drv.SetVoiceEmotion(120001, "喜び", 1m);
                 Assert.Throws<Exception>(() => drv.GetVoiceEmotion(120001, "喜び"));
                 Assert.Throws<Exception>(() => drv.SetVoiceEffect(120999, EnumVoiceEffect.speed, 1m));
+
+                // 未登録の cid の Play は例外になり、次の Play を待たせない
+                Assert.Throws<Exception>(() => drv.Play(120999, "あ"));
+                Assert.True(System.Threading.Tasks.Task.Run(() => drv.Play(120001, "あ")).Wait(10000));
             }
         }
 

@@ -119,7 +119,8 @@ namespace ScDriver.AItalk3
             // 1体でも登録できていること
             IsAlive = AvatorParams.Count != 0;  // 存在有効
 
-            if (IsAlive)
+            // A caller's entry at offset 0 already holds CidBase; that voice then stays there.
+            if (IsAlive && !AvatorParams.ContainsKey(cidBase))
             {
                 // 先頭のキャラクタを CID=CidBase に別名として登録する（テーブルは共有）
                 var first = AvatorParams.First().Value as AvatorParam;

@@ -322,14 +322,14 @@ namespace ScDriver.AiVoiceEditor
             // 本体プロセスの動作チェック
             IsAlive = (this.AvatorParams.Count > 0);
 
-            if (IsAlive)
+            if (IsAlive && !this.AvatorParams.ContainsKey(CidBase))
             {
                 // 文字数制限を越えた時の分割再生に使用するバーチャルアバター設定
                 AvatorParam va = new AvatorParam();
                 // The virtual avatar copies the first avatar added to the dictionary.
                 int vaKey = this.AvatorParams.First().Value.FixedCid;
                 // The virtual avatar takes the bare CidBase, which no fixed or generated cid uses
-                // unless a table entry has offset 0.
+                // unless a table entry has offset 0; that entry's cast then stays there instead.
                 va.FixedCid = CidBase;
                 // AvatorIndex equals the number of real avatars, one past the last cast index.
                 va.AvatorIndex = this.AvatorParams.Count;

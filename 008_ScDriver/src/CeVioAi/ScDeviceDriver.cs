@@ -137,7 +137,8 @@ namespace ScDriver.CeVioAi
             // 1体でも登録できていること
             IsAlive = (AvatorParams.Count == 0) ? false : true;
 
-            if (IsAlive)
+            // A caller's entry at offset 0 already holds CidBase; that cast then stays there.
+            if (IsAlive && !AvatorParams.ContainsKey(CidBase))
             {
                 // 先頭のキャラクタを CID=CidBase に別名として登録する
                 AvatorParam w = new AvatorParam();

@@ -126,7 +126,8 @@ namespace ScDriver.VoicePeak
             // 1体でも登録できていること
             IsAlive = (AvatorParams.Count == 0) ? false : true;
 
-            if (IsAlive)
+            // A caller's entry at offset 0 already holds CidBase; that voice then stays there.
+            if (IsAlive && !AvatorParams.ContainsKey(CidBase))
             {
                 // 先頭のキャラクタを CID=CidBase に別名として登録する
                 AvatorParam w = new AvatorParam();

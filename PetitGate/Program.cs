@@ -31,7 +31,7 @@ namespace PetitGate
       gate.OnSetEmotion += drivers.SetEmotion;
       gate.OnGetEmotion += drivers.GetEmotion;
       gate.OnResetEmotion += drivers.ResetEmotion;
-      gate.OnSetAvator += drivers.SetAvatror;
+      gate.OnSetAvator += drivers.SetAvator;
       gate.OnSetPlayDeviceName += drivers.SetPlayDeviceName;
       gate.OnSetPlayDeviceIndex += drivers.SetPlayDeviceIndex;
       gate.OnGetPlayDevices += drivers.GetPlayDevices;

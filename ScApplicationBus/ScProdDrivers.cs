@@ -507,7 +507,7 @@ namespace ScApplicationBus
         /// アバターを選択
         /// </summary>
         /// <param name="cid"></param>
-        public void SetAvatror(int cid)
+        public void SetAvator(int cid)
             => Cid2DriverMap[cid].SetAvator(cid);
 
         /// <summary>

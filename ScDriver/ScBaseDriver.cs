@@ -161,7 +161,7 @@ namespace ScDriver {
         /// <summary>
         /// Defaults to Noway until a derived driver declares how saving is done.
         /// </summary>
-        protected EnumScDrvSaveAction SaveCation = EnumScDrvSaveAction.Noway;
+        protected EnumScDrvSaveAction ScDrvSaveAction = EnumScDrvSaveAction.Noway;
 
         protected bool Disposed = false;
 
@@ -178,7 +178,7 @@ namespace ScDriver {
         /// </summary>
         public int BaseCid { get => ScCidBaseIndex; } // BASE CID
 
-        public EnumScDrvSaveAction SaveAction { get { return SaveCation; } }
+        public EnumScDrvSaveAction SaveAction { get { return ScDrvSaveAction; } }
 
         public ScBaseDriver() { }
         /// <summary>

@@ -93,7 +93,7 @@ namespace ScDriver.AItalk3
             ScDrvTextMaxLength = DrvTextMaxLength;
             ScCidBaseIndex = cidBase;
             AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.GuiOperation;
+            ScDrvSaveAction = EnumScDrvSaveAction.GuiOperation;
             IsAlive = false;
 
             // キャラクタリストを外部から渡された場合

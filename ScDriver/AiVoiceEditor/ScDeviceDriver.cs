@@ -73,7 +73,7 @@ namespace ScDriver.AiVoiceEditor
             this.AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
 
             // 保存アクション(IScBaseDriver)初期化
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
 
             // ドライバ採用Avator情報の初期化
             if ((list != null) && (list.Length > 0))

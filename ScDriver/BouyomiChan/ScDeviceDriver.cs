@@ -69,7 +69,7 @@ namespace ScDriver.BouyomiChan
             ScDrvTextMaxLength = DrvTextMaxLength;
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.Noway;
+            ScDrvSaveAction = EnumScDrvSaveAction.Noway;
             IsAlive = false;
 
             BouyomiProcess = GetBouyomiProcess();

@@ -46,7 +46,7 @@ namespace ScDriver.CeVio
 
             // インスタンスの任意設定
             AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
                                     
             // キャラクタリストを外部から渡された場合
             if (list != null && list.Length != 0)

@@ -75,7 +75,7 @@ namespace ScDriver.CoeiroInk
             ScDrvTextMaxLength = 0;
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
 
             if ((list != null) && (list.Length > 0))
             {

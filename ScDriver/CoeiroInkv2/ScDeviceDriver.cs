@@ -112,7 +112,7 @@ namespace ScDriver.CoeiroInkv2
             AvatorParams = new Dictionary<int, AvatorParam>();
 
             // セーブ動作 → 引数のファイル名は拡張子無し（デフォルト） → .wav を付加 → .wav を認識しない製品向けに wav0 にリネーム
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
 
             // 引き数のリストの初期化 → リストを作り直し
             if (list != null)

@@ -30,7 +30,7 @@ namespace ScDriver.SAPI5
 
             // インスタンスの任意設定
             AvatorParams = new Dictionary<int, AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
 
             IsAlive = false;
             try

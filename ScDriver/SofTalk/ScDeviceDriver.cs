@@ -81,7 +81,7 @@ namespace ScDriver.SofTalk
             ScDrvTextMaxLength = DrvTextMaxLength;
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.GuiOperation;
+            ScDrvSaveAction = EnumScDrvSaveAction.GuiOperation;
             IsAlive = false;
 
             // キャラクタリストを外部から渡された場合

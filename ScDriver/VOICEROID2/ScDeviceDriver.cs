@@ -103,7 +103,7 @@ namespace ScDriver.VOICEROID2
             ScDrvTextMaxLength = DrvTextMaxLength;
             ScCidBaseIndex = cidBase;
             AvatorParams = new Dictionary<int, ScDriver.AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.GuiOperation;
+            ScDrvSaveAction = EnumScDrvSaveAction.GuiOperation;
             IsAlive = false;
 
             // キャラクタリストを外部から渡された場合

@@ -46,7 +46,7 @@ namespace ScDriver.VoicePeak
 
             // インスタンスの任意設定
             AvatorParams = new Dictionary<int, AvatorParam>();
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
             AvatorFixList = new ScSpeakerDefinition[0];
 
             // キャラクタリストを外部から渡された場合

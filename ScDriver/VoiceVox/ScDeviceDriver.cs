@@ -64,7 +64,7 @@ namespace ScDriver.VoiceVox
             ScCidBaseIndex = cidBase;
             AvatorParams = new Dictionary<int, AvatorParam>();
 
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
 
             //アバター名称リストの指定
             if (list != null && list.Length > 0) {

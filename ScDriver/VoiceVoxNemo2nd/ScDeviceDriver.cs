@@ -72,7 +72,7 @@ namespace ScDriver.VoiceVoxNemo2nd
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, AvatorParam>();
 
-            SaveCation = EnumScDrvSaveAction.ApiUse;
+            ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
 
             //アバター名称リストの指定
             if (list != null && list.Length > 0) {

@@ -35,23 +35,23 @@ namespace ScDriver.CoeiroInk
         private string PlayDeviceName = "";
 
         ScSpeakerDefinition[] CoeiroInk2Names = {
-            new ScSpeakerDefinition(0, "つくよみちゃん（れいせい）", (40000 + 1)),
-                new ScSpeakerDefinition(0, "つくよみちゃん（おしとやか）", (40000 + 2)),
-                new ScSpeakerDefinition(0, "つくよみちゃん（げんき）", (40000 + 3)),
-                new ScSpeakerDefinition(0, "MANA（のーまる）", (40000 + 5)),
-                new ScSpeakerDefinition(0, "MANA（いっしょうけんめい）", (40000 + 6)),
-                new ScSpeakerDefinition(0, "MANA（ごきげん）", (40000 + 7)),
-                new ScSpeakerDefinition(0, "MANA+（ふくれっつら）", (40000 + 8)),
-                new ScSpeakerDefinition(0, "おふとんP（のーまる）", (40000 + 9)),
-                new ScSpeakerDefinition(0, "おふとんP（ナレーション）", (40000 + 10)),
-                new ScSpeakerDefinition(0, "おふとんP（かなしみ）", (40000 + 11)),
-                new ScSpeakerDefinition(0, "おふとんP（あせり）", (40000 + 12)),
-                new ScSpeakerDefinition(0, "ディアちゃん（のーまる）", (40000 + 13)),
-                new ScSpeakerDefinition(0, "アルマちゃん（のーまる）", (40000 + 17)),
-                new ScSpeakerDefinition(0, "KANA（えんげき）", (40000 + 21)),
-                new ScSpeakerDefinition(0, "KANA（のーまる）", (40000 + 22)),
-                new ScSpeakerDefinition(0, "おふとんP（よろこび）", (40000 + 27)),
-                new ScSpeakerDefinition(0, "おふとんP（ささやき）", (40000 + 28)),
+            new ScSpeakerDefinition(0, "つくよみちゃん（れいせい）", (CidBase + 1)),
+                new ScSpeakerDefinition(0, "つくよみちゃん（おしとやか）", (CidBase + 2)),
+                new ScSpeakerDefinition(0, "つくよみちゃん（げんき）", (CidBase + 3)),
+                new ScSpeakerDefinition(0, "MANA（のーまる）", (CidBase + 5)),
+                new ScSpeakerDefinition(0, "MANA（いっしょうけんめい）", (CidBase + 6)),
+                new ScSpeakerDefinition(0, "MANA（ごきげん）", (CidBase + 7)),
+                new ScSpeakerDefinition(0, "MANA+（ふくれっつら）", (CidBase + 8)),
+                new ScSpeakerDefinition(0, "おふとんP（のーまる）", (CidBase + 9)),
+                new ScSpeakerDefinition(0, "おふとんP（ナレーション）", (CidBase + 10)),
+                new ScSpeakerDefinition(0, "おふとんP（かなしみ）", (CidBase + 11)),
+                new ScSpeakerDefinition(0, "おふとんP（あせり）", (CidBase + 12)),
+                new ScSpeakerDefinition(0, "ディアちゃん（のーまる）", (CidBase + 13)),
+                new ScSpeakerDefinition(0, "アルマちゃん（のーまる）", (CidBase + 17)),
+                new ScSpeakerDefinition(0, "KANA（えんげき）", (CidBase + 21)),
+                new ScSpeakerDefinition(0, "KANA（のーまる）", (CidBase + 22)),
+                new ScSpeakerDefinition(0, "おふとんP（よろこび）", (CidBase + 27)),
+                new ScSpeakerDefinition(0, "おふとんP（ささやき）", (CidBase + 28)),
         };
 
         /// <summary>　
@@ -72,7 +72,7 @@ namespace ScDriver.CoeiroInk
             ScDrvName = DrvName;
             ScDrvVersion = DrvVersion;
             ScDrvProdName = DrvProdName;
-            ScDrvTextMaxLength = 0;
+            ScDrvTextMaxLength = DrvTextMaxLength;
             ScCidBaseIndex = CidBase;
             AvatorParams = new Dictionary<int, AvatorParam>();
             ScDrvSaveAction = EnumScDrvSaveAction.ApiUse;
@@ -110,7 +110,7 @@ namespace ScDriver.CoeiroInk
                 // (48000), so voices the engine adds outside the fixed list cannot collide with
                 // listed ids. Example: a highest fixed id of 40028 gives 40029, which is raised to
                 // 48000.
-                int nextIndex = 1 + (int)CoeiroInk2Names.Select(v => v.FixedCid).Max();
+                int nextIndex = 1 + CoeiroInk2Names.Select(v => v.FixedCid).Max();
                 if (nextIndex < (CidBase + SplitLine))
                 {
                     nextIndex = (CidBase + SplitLine); /* リスト外の話者は固定の開始位置から割り当て */
@@ -214,10 +214,10 @@ namespace ScDriver.CoeiroInk
                 avator.AvatorIndex = AvatorParams[baseIndex].AvatorIndex;
                 avator.AvatorName = AvatorParams[baseIndex].AvatorName;
                 avator.IsAliasCode = true;
-                avator.VoiceEffects = (AvatorParams[baseIndex] as ScDriver.VvoxBase.AvatorParam).VoiceEffects;
-                avator.VoiceEmotions = (AvatorParams[baseIndex] as ScDriver.VvoxBase.AvatorParam).VoiceEmotions;
-                avator.VoiceEffects_default = (AvatorParams[baseIndex] as ScDriver.VvoxBase.AvatorParam).VoiceEffects_default;
-                avator.VoiceEmotions_default = (AvatorParams[baseIndex] as ScDriver.VvoxBase.AvatorParam).VoiceEmotions_default;
+                avator.VoiceEffects = AvatorParams[baseIndex].VoiceEffects;
+                avator.VoiceEmotions = AvatorParams[baseIndex].VoiceEmotions;
+                avator.VoiceEffects_default = AvatorParams[baseIndex].VoiceEffects_default;
+                avator.VoiceEmotions_default = AvatorParams[baseIndex].VoiceEmotions_default;
                 AvatorParams.Add(avator.FixedCid, avator);
             }
         }

@@ -106,7 +106,7 @@ namespace ScDriver.CoeiroInkv2
             ScDrvVersion = DrvVersion;
             ScDrvProdName = DrvProdName;
             ScDrvTextMaxLength = DrvTextMaxLength;
-            ScCidBaseIndex = (int)CidBase;
+            ScCidBaseIndex = CidBase;
 
             // 各種パラメータの取得
             AvatorParams = new Dictionary<int, AvatorParam>();
@@ -160,9 +160,9 @@ namespace ScDriver.CoeiroInkv2
                 // so the floor raises the start to 98000.
                 int icid = 1 + CoeiroInkv2ToNames.Select((v) => { return v.FixedCid; }).Max();
 
-                if (icid < (int)CidBase + 8000)
+                if (icid < CidBase + SplitLine)
                 {
-                    icid = (int)CidBase + 8000;
+                    icid = CidBase + SplitLine;
                 }
 
                 // When the engine is unreachable no voices are read, and no alias is added
@@ -180,7 +180,7 @@ namespace ScDriver.CoeiroInkv2
                             // Overflow IDs stop at CidBase + MaxAvators (99999); any further
                             // voices from the engine are skipped, not numbered past the range this
                             // driver owns.
-                            if (icid >= (int)CidBase + MaxAvators)
+                            if (icid >= CidBase + MaxAvators)
                             {
                                 break;
                             }
@@ -273,28 +273,28 @@ namespace ScDriver.CoeiroInkv2
             {
                 // エイリアスコードの追加 … アバターの利用状況に依存しないように擬似的なエイリアスを追加する
                 // ここでスレッド処理すると落ちるので同期処理
-                VvoxBase.AvatorParam iso = new VvoxBase.AvatorParam();
+                VvoxBase.AvatorParam alias = new VvoxBase.AvatorParam();
 
                 // The alias entry copies the first dictionary entry, which is the first voice the
                 // engine returned.
                 var avator = AvatorParams.First().Value;
-                int firtstId = avator.FixedCid;
+                int firstId = avator.FixedCid;
 
                 // The alias takes CidBase itself (90000), which no overflow voice uses.
-                iso.FixedCid = CidBase;
-                iso.DisplayIndex = 0;
-                iso.AvatorIndex = AvatorParams[firtstId].AvatorIndex;
-                iso.AvatorName = AvatorParams[firtstId].AvatorName;
-                iso.IsAliasCode = true;
+                alias.FixedCid = CidBase;
+                alias.DisplayIndex = 0;
+                alias.AvatorIndex = AvatorParams[firstId].AvatorIndex;
+                alias.AvatorName = AvatorParams[firstId].AvatorName;
+                alias.IsAliasCode = true;
                 // The alias shares the same effect and emotion dictionaries with the first voice
                 // rather than copies, so a change made through either ID shows on both.
-                iso.VoiceEffects = ((VvoxBase.AvatorParam)AvatorParams[firtstId]).VoiceEffects;
-                iso.VoiceEmotions = ((VvoxBase.AvatorParam)AvatorParams[firtstId]).VoiceEmotions;
-                iso.VoiceEffects_default = ((VvoxBase.AvatorParam)AvatorParams[firtstId]).VoiceEffects_default;
-                iso.VoiceEmotions_default = ((VvoxBase.AvatorParam)AvatorParams[firtstId]).VoiceEmotions_default;
+                alias.VoiceEffects = AvatorParams[firstId].VoiceEffects;
+                alias.VoiceEmotions = AvatorParams[firstId].VoiceEmotions;
+                alias.VoiceEffects_default = AvatorParams[firstId].VoiceEffects_default;
+                alias.VoiceEmotions_default = AvatorParams[firstId].VoiceEmotions_default;
 
                 // 辞書に追加
-                AvatorParams.Add(iso.FixedCid, iso);
+                AvatorParams.Add(alias.FixedCid, alias);
             }
             // //＊＊＊＊＊＊＊＊＊＊＊＊ エイリアスコードの嵩増し ＊＊＊＊＊＊＊＊＊＊＊＊
         }
@@ -362,8 +362,7 @@ namespace ScDriver.CoeiroInkv2
                 // change made with SetPlayDev applies from the next call.
                 CoeiroInkv2TalkProxy.PlayDeviceName = PlayDeviceName;
 
-                string s = (talkText);
-                CoeiroInkv2TalkProxy.Speak(avator, parameters, s);
+                CoeiroInkv2TalkProxy.Speak(avator, parameters, talkText);
             }
             finally
             {

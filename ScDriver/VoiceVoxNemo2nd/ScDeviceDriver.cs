@@ -252,10 +252,10 @@ namespace ScDriver.VoiceVoxNemo2nd
                 avatorParam2.DisplayIndex = 0;
                 avatorParam2.AvatorName = AvatorParams[avatorCid].AvatorName;
                 avatorParam2.IsAliasCode = true;
-                avatorParam2.VoiceEffects = (AvatorParams[avatorCid] as VvoxBase.AvatorParam).VoiceEffects;
-                avatorParam2.VoiceEmotions = (AvatorParams[avatorCid] as VvoxBase.AvatorParam).VoiceEmotions;
-                avatorParam2.VoiceEffects_default = (AvatorParams[avatorCid] as VvoxBase.AvatorParam).VoiceEffects_default;
-                avatorParam2.VoiceEmotions_default = (AvatorParams[avatorCid] as VvoxBase.AvatorParam).VoiceEmotions_default;
+                avatorParam2.VoiceEffects = AvatorParams[avatorCid].VoiceEffects;
+                avatorParam2.VoiceEmotions = AvatorParams[avatorCid].VoiceEmotions;
+                avatorParam2.VoiceEffects_default = AvatorParams[avatorCid].VoiceEffects_default;
+                avatorParam2.VoiceEmotions_default = AvatorParams[avatorCid].VoiceEmotions_default;
                 AvatorParams.Add(avatorParam2.FixedCid, avatorParam2);
             }
 

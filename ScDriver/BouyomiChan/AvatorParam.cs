@@ -3,8 +3,7 @@ using Ong.Friendly.FormsStandardControls;
 namespace ScDriver.BouyomiChan
 {
     /// <summary>
-    /// Extends the shared avatar parameters with the voice window's controls; the base type is
-    /// unshown.
+    /// Extends the shared avatar parameters with the voice window's controls.
     /// </summary>
     class AvatorParam : ScDriver.AvatorParam
     {

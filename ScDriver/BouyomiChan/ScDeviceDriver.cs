@@ -133,25 +133,25 @@ namespace ScDriver.BouyomiChan
                             // The tool strip is reached through its field name rather than a
                             // z-order path. Play, save and cancel are taken by item positions 0, 1
                             // and 4.
-                            FormsToolStrip by = new FormsToolStrip(uiTreeTop.Dynamic().toolStrip);
-                            avatorParam.AvatorUI.PlayButton = new FormsToolStripButton(by.Dynamic().Items[0]);
-                            avatorParam.AvatorUI.SaveButton = new FormsToolStripButton(by.Dynamic().Items[1]);
-                            avatorParam.AvatorUI.CancelButton = new FormsToolStripButton(by.Dynamic().Items[4]);
+                            FormsToolStrip toolStrip = new FormsToolStrip(uiTreeTop.Dynamic().toolStrip);
+                            avatorParam.AvatorUI.PlayButton = new FormsToolStripButton(toolStrip.Dynamic().Items[0]);
+                            avatorParam.AvatorUI.SaveButton = new FormsToolStripButton(toolStrip.Dynamic().Items[1]);
+                            avatorParam.AvatorUI.CancelButton = new FormsToolStripButton(toolStrip.Dynamic().Items[4]);
                             // Defaults are read from the sliders right after this voice was
                             // selected, so each voice records the values the program shows for it.
                             avatorParam.VoiceEffects_default = new Dictionary<EnumVoiceEffect, EffectValueInfo>
                             {
-                                { EnumVoiceEffect.volume,   new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarVolume.Value,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Minimum,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Maximum,    (decimal)0.1) },
-                                { EnumVoiceEffect.speed,    new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarSpeed.Value,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Minimum,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Maximum,     (decimal)0.1) },
-                                { EnumVoiceEffect.pitch,     new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarTone.Value,      (decimal)avatorParam.AvatorUI.TrackBarTone.Minimum,      (decimal)avatorParam.AvatorUI.TrackBarTone.Maximum,      (decimal)0.1) }
+                                { EnumVoiceEffect.volume,   new EffectValueInfo(avatorParam.AvatorUI.TrackBarVolume.Value,    avatorParam.AvatorUI.TrackBarVolume.Minimum,    avatorParam.AvatorUI.TrackBarVolume.Maximum,    0.1M) },
+                                { EnumVoiceEffect.speed,    new EffectValueInfo(avatorParam.AvatorUI.TrackBarSpeed.Value,     avatorParam.AvatorUI.TrackBarSpeed.Minimum,     avatorParam.AvatorUI.TrackBarSpeed.Maximum,     0.1M) },
+                                { EnumVoiceEffect.pitch,     new EffectValueInfo(avatorParam.AvatorUI.TrackBarTone.Value,      avatorParam.AvatorUI.TrackBarTone.Minimum,      avatorParam.AvatorUI.TrackBarTone.Maximum,      0.1M) }
                             };
                             // A separate dictionary with fresh objects is built so that changing
                             // current values leaves the defaults intact for ResetVoiceEffect.
                             avatorParam.VoiceEffects = new Dictionary<EnumVoiceEffect, EffectValueInfo>
                             {
-                                { EnumVoiceEffect.volume,   new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarVolume.Value,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Minimum,    (decimal)avatorParam.AvatorUI.TrackBarVolume.Maximum,    (decimal)0.1) },
-                                { EnumVoiceEffect.speed,    new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarSpeed.Value,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Minimum,     (decimal)avatorParam.AvatorUI.TrackBarSpeed.Maximum,     (decimal)0.1) },
-                                { EnumVoiceEffect.pitch,     new EffectValueInfo((decimal)avatorParam.AvatorUI.TrackBarTone.Value,      (decimal)avatorParam.AvatorUI.TrackBarTone.Minimum,      (decimal)avatorParam.AvatorUI.TrackBarTone.Maximum,      (decimal)0.1) }
+                                { EnumVoiceEffect.volume,   new EffectValueInfo(avatorParam.AvatorUI.TrackBarVolume.Value,    avatorParam.AvatorUI.TrackBarVolume.Minimum,    avatorParam.AvatorUI.TrackBarVolume.Maximum,    0.1M) },
+                                { EnumVoiceEffect.speed,    new EffectValueInfo(avatorParam.AvatorUI.TrackBarSpeed.Value,     avatorParam.AvatorUI.TrackBarSpeed.Minimum,     avatorParam.AvatorUI.TrackBarSpeed.Maximum,     0.1M) },
+                                { EnumVoiceEffect.pitch,     new EffectValueInfo(avatorParam.AvatorUI.TrackBarTone.Value,      avatorParam.AvatorUI.TrackBarTone.Minimum,      avatorParam.AvatorUI.TrackBarTone.Maximum,      0.1M) }
                             };
                             // This program has no emotion settings, so both emotion tables stay
                             // empty.
@@ -264,9 +264,6 @@ namespace ScDriver.BouyomiChan
             try
             {
                 int avatorIndex = ConvertAvatorIndex(cid);
-                int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-                int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
-                int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
                 var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
                 var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
                 var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
@@ -351,9 +348,6 @@ namespace ScDriver.BouyomiChan
                 try
                 {
                     int avatorIndex = ConvertAvatorIndex(cid);
-                    int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-                    int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
-                    int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
                     var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
                     var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
                     var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
@@ -417,9 +411,6 @@ namespace ScDriver.BouyomiChan
             try
             {
                 int avatorIndex = ConvertAvatorIndex(cid);
-                int emotionValue1 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.speed].value);
-                int emotionValue2 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.pitch].value);
-                int emotionValue3 = Convert.ToInt32(AvatorParams[avatorIndex].VoiceEffects[EnumVoiceEffect.volume].value);
                 var playButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.PlayButton);
                 var cancelButton = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.CancelButton);
                 var talkTextBox = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI.TalkTextBox);
@@ -527,19 +518,19 @@ namespace ScDriver.BouyomiChan
         {
             // Effect values are rounded to int for the sliders. For example, 10.6 becomes 11 and
             // 10.5 becomes 10, because Convert.ToInt32 rounds halves to even.
-            var avatorParam = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI);
+            var ui = ((AvatorParams[avatorIndex] as AvatorParam).AvatorUI);
             foreach (var data in AvatorParams[avatorIndex].VoiceEffects)
             {
                 switch (data.Key)
                 {
                     case EnumVoiceEffect.volume:
-                        avatorParam.TrackBarVolume.EmulateChangeValue(Convert.ToInt32(data.Value.value));
+                        ui.TrackBarVolume.EmulateChangeValue(Convert.ToInt32(data.Value.value));
                         break;
                     case EnumVoiceEffect.speed:
-                        avatorParam.TrackBarSpeed.EmulateChangeValue(Convert.ToInt32(data.Value.value));
+                        ui.TrackBarSpeed.EmulateChangeValue(Convert.ToInt32(data.Value.value));
                         break;
                     case EnumVoiceEffect.pitch:
-                        avatorParam.TrackBarTone.EmulateChangeValue(Convert.ToInt32(data.Value.value));
+                        ui.TrackBarTone.EmulateChangeValue(Convert.ToInt32(data.Value.value));
                         break;
                 }
             }

@@ -450,7 +450,7 @@ namespace ScDriver.VOICEROID2
         /// </summary>
         private static string ItemText(WPFListBox list, int index)
         {
-            return (string)list.GetItem(index).Dynamic().Content.ToString();
+            return list.GetItem(index).Dynamic().Content.ToString();
         }
 
         private static EffectValueInfo SliderValue(WPFSlider slider)

@@ -194,8 +194,8 @@ namespace ScDriver.AiVoiceEditor
                 // The editor returns the preset as JSON, which is parsed into
                 // SelectedCastVoicePreset so that the properties below can read and edit it
                 // locally.
-                String name = AiTalkEditorProd.GetVoicePreset(value) as String;
-                MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(name));
+                String js = AiTalkEditorProd.GetVoicePreset(value) as String;
+                MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(js));
                 SelectedCastVoicePreset = (VoicePreset)JsonDecEnc.ReadObject(ms);
                 ms.Close();
             }

@@ -121,7 +121,7 @@ namespace ScDriver.AiVoiceEditor
                     // Voice names are collected as dictionary keys to give a quick membership
                     // test; duplicate names in AvailableVoices would make ToDictionary throw, and
                     // the outer catch would then leave the driver with no avatars.
-                    var cidDict = this.AiVoiceProxy.AvailableVoices.ToDictionary(key => key, value => true);
+                    var voiceNames = this.AiVoiceProxy.AvailableVoices.ToDictionary(key => key, value => true);
 
                     // 本体側にアバター情報があれば
                     if (avators.Length > 0)
@@ -152,7 +152,7 @@ namespace ScDriver.AiVoiceEditor
                                 av.FixedCid = fi.FixedCid;
                                 av.DisplayIndex = fi.DisplayIndex;
 
-                                if (cidDict.ContainsKey(av.AvatorName))
+                                if (voiceNames.ContainsKey(av.AvatorName))
                                 {
                                     // IsOutsideCidList is set only for table-matched casts whose
                                     // name also appears among the available voices.
@@ -339,10 +339,10 @@ namespace ScDriver.AiVoiceEditor
                 // The effect and emotion dictionaries are shared by reference, not copied, so
                 // changing settings on the virtual avatar changes the source avatar too, and the
                 // reverse.
-                va.VoiceEffects = ((object)this.AvatorParams[vaKey] as AvatorParam).VoiceEffects;
-                va.VoiceEmotions = ((object)this.AvatorParams[vaKey] as AvatorParam).VoiceEmotions;
-                va.VoiceEffects_default = ((object)this.AvatorParams[vaKey] as AvatorParam).VoiceEffects_default;
-                va.VoiceEmotions_default = ((object)this.AvatorParams[vaKey] as AvatorParam).VoiceEmotions_default;
+                va.VoiceEffects = this.AvatorParams[vaKey].VoiceEffects;
+                va.VoiceEmotions = this.AvatorParams[vaKey].VoiceEmotions;
+                va.VoiceEffects_default = this.AvatorParams[vaKey].VoiceEffects_default;
+                va.VoiceEmotions_default = this.AvatorParams[vaKey].VoiceEmotions_default;
                 this.AvatorParams.Add(va.FixedCid, va);
             }
         }

@@ -46,11 +46,11 @@ namespace ScDriver.CeVio
 			get
 			{
 				List<string> list = new List<string>();
-				dynamic list2 = CevioTalkerProd.AvailableCasts;
+				dynamic casts = CevioTalkerProd.AvailableCasts;
 				// Copies the COM array element by element into a plain string array that can cross
 				// the remoting boundary.
-				for (int i = 0; i < list2.Length; i++)
-					list.Add(list2[i]);
+				for (int i = 0; i < casts.Length; i++)
+					list.Add(casts[i]);
 				return list.ToArray();
 			}
 		}
@@ -138,10 +138,10 @@ namespace ScDriver.CeVio
 			get
 			{
 				dynamic d = CevioTalkerProd.Components;
-				Dictionary<string, uint> Components = new Dictionary<string, uint>();
+				Dictionary<string, uint> components = new Dictionary<string, uint>();
 				for (int i = 0; i < d.Length; i++)
-					Components.Add(d[i].Name, d[i].Value);
-				return Components;
+					components.Add(d[i].Name, d[i].Value);
+				return components;
 			}
 		}
 

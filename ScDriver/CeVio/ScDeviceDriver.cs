@@ -76,9 +76,9 @@ namespace ScDriver.CeVio
                 // example, fixed cids 3001 to 3005 give max+1 = 3006, which is raised to 3050.
                 int index = 1 + CeVIO2Names.Select(v => v.FixedCid).Max();
                 // CeVIO2CS用のFixCIDは3050から3099までしか使いませんよ
-                if (index < 3050)
+                if (index < CidBase + SplitLine)
                 {
-                    index = 3050;
+                    index = CidBase + SplitLine;
                 }
                 try
                 {
@@ -198,10 +198,10 @@ namespace ScDriver.CeVio
                 w.DisplayIndex = 0;
                 w.AvatorName = AvatorParams[firstcid].AvatorName;
                 w.IsAliasCode = true;
-                w.VoiceEffects = (AvatorParams[firstcid] as AvatorParam).VoiceEffects;
-                w.VoiceEmotions = (AvatorParams[firstcid] as AvatorParam).VoiceEmotions;
-                w.VoiceEffects_default = (AvatorParams[firstcid] as AvatorParam).VoiceEffects_default;
-                w.VoiceEmotions_default = (AvatorParams[firstcid] as AvatorParam).VoiceEmotions_default;
+                w.VoiceEffects = AvatorParams[firstcid].VoiceEffects;
+                w.VoiceEmotions = AvatorParams[firstcid].VoiceEmotions;
+                w.VoiceEffects_default = AvatorParams[firstcid].VoiceEffects_default;
+                w.VoiceEmotions_default = AvatorParams[firstcid].VoiceEmotions_default;
                 AvatorParams.Add(w.FixedCid, w);
             }
         }
@@ -238,7 +238,7 @@ namespace ScDriver.CeVio
             // タイトルバーのスタイル
             string cevio6Style = @"^.+ - CeVIO CS6$";
             string cevio7Style = @"^.+ - CeVIO CS7$";
-            string mainWindowTitle = @"CeVIO Creative Studio";
+            string processName = @"CeVIO Creative Studio";
 
             int max = 3;
             int interval = 500;
@@ -253,7 +253,7 @@ namespace ScDriver.CeVio
                 {
                     if (ps.MainWindowHandle != IntPtr.Zero)
                     {
-                        if (ps.ProcessName == mainWindowTitle)
+                        if (ps.ProcessName == processName)
                         {
                             // プロセスの起動状態により遅延生成中が入るためスキップする
                             if (Environment.Is64BitProcess == true)

@@ -226,11 +226,11 @@ namespace ScDriver {
 
             mapinfo["emotion"] = new Dictionary<string, Dictionary<string, decimal>>();
             foreach (KeyValuePair<string, EffectValueInfo> kv in vem) {
-                mapinfo["emotion"][kv.Key.ToString()] = new Dictionary<string, decimal>();
-                mapinfo["emotion"][kv.Key.ToString()]["value"] = kv.Value.value;
-                mapinfo["emotion"][kv.Key.ToString()]["min"] = kv.Value.value_min;
-                mapinfo["emotion"][kv.Key.ToString()]["max"] = kv.Value.value_max;
-                mapinfo["emotion"][kv.Key.ToString()]["step"] = kv.Value.value_step;
+                mapinfo["emotion"][kv.Key] = new Dictionary<string, decimal>();
+                mapinfo["emotion"][kv.Key]["value"] = kv.Value.value;
+                mapinfo["emotion"][kv.Key]["min"] = kv.Value.value_min;
+                mapinfo["emotion"][kv.Key]["max"] = kv.Value.value_max;
+                mapinfo["emotion"][kv.Key]["step"] = kv.Value.value_step;
             }
 
             return mapinfo;

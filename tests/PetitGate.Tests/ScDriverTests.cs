@@ -53,12 +53,12 @@ namespace PetitGate.Tests
             {
                 var drv = Create("VoiceVoxNemo2nd", engine.Uri);
                 var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-                string Path1(string file) => Path.Combine(dir, file);
-                drv.Save(120001, "あい", Path1("a.wav"));
-                drv.Save(120001, new[] { "あい", "うえお" }, Path1("b.wav"));
+                string InDir(string file) => Path.Combine(dir, file);
+                drv.Save(120001, "あい", InDir("a.wav"));
+                drv.Save(120001, new[] { "あい", "うえお" }, InDir("b.wav"));
                 drv.SetVoiceEffect(120001, EnumVoiceEffect.speed, 0.5m);
-                drv.Save(120001, "あい", Path1("c.wav"));
-                long shortText = new FileInfo(Path1("a.wav")).Length, longText = new FileInfo(Path1("b.wav")).Length, slow = new FileInfo(Path1("c.wav")).Length;
+                drv.Save(120001, "あい", InDir("c.wav"));
+                long shortText = new FileInfo(InDir("a.wav")).Length, longText = new FileInfo(InDir("b.wav")).Length, slow = new FileInfo(InDir("c.wav")).Length;
                 Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(dir, "a.wav")), 0, 4));
                 Assert.True(longText > shortText);
                 Assert.True(slow > shortText);
